@@ -13,8 +13,6 @@ namespace tab2bill
 {
     public partial class MainWindow : Window
     {
-        private WordReadResult? _currentWordReadResult;
-        private InvoiceModel? _currentInvoice;
         /// <summary>
         /// This list starts empty and not null, so candidate lookups work before any document is
         /// read.

@@ -20,15 +20,6 @@ namespace tab2bill;
 public partial class MainWindow : Window
 {
 
-    private WordReadResult? _currentWordReadResult;
-    private InvoiceModel? _currentInvoice;
-    private InvoiceModel? _detectedFieldsOnlyInvoice;
-
-    private readonly InvoiceMappingSession _mappingSession = new();
-    private readonly Dictionary<int, TableMappingControlSet> _tableMappingControls = new();
-    private List<InvoiceTableMapping> _activeTableMappings = new();
-    private List<InvoiceLine> _activeLines = new();
-
     /// <summary>
     /// Builds a key from the column count and the ordered, trimmed, lower-cased header texts. For
     /// example, headers "Pos", " Menge " give "2:pos|menge", so tables that differ only in header

@@ -35,9 +35,7 @@ namespace tab2bill
         private PdfTextPage? _currentPdfTextPage;
         private Rect? _lastSelectionBaseRect;
 
-        private InvoiceModel _detectedFieldsOnlyInvoice = new();
-        private List<DocumentFieldCandidate> _currentCandidates = new();
-        private readonly InvoiceMappingSession _mappingSession = new();
+        private InvoiceModel? _detectedFieldsOnlyInvoice;
         private readonly List<CandidateVisualInfo> _candidateVisuals = new();
         private List<InvoiceTableMapping> _activeTableMappings = new();
         private List<InvoiceLine> _activeLines = new();

@@ -16,9 +16,7 @@ namespace tab2bill
 {
     public partial class MainWindow : Window
     {
-        private System.Collections.Generic.List<DocumentFieldCandidate> _currentCandidates = new();
         private List<MappingFieldListItem> _fieldItems = new();
-        private readonly InvoiceMappingSession _mappingSession = new();
         private List<Models.MasterData.TemplateDefinitionModel> _availableTemplates = new();
         private double _zoomFactor = 1.0;
         /// <summary>
@@ -27,10 +25,7 @@ namespace tab2bill
         /// </summary>
         private bool _fitToWidthEnabled = true;
 
-        private readonly List<CandidateVisualInfo> _candidateVisuals = new();
         private readonly Dictionary<int, TableMappingControlSet> _tableMappingControls = new();
-        private List<InvoiceTableMapping> _activeTableMappings = new();
-        private List<InvoiceLine> _activeLines = new();
         private readonly InvoiceContextToInvoiceResolverService _invoiceResolver = new();
 
         public MainWindow(bool skipWorkflowDialog = false)
@@ -86,6 +81,19 @@ namespace tab2bill
             public WpfRect BaseRect { get; }
         }
 
+        /// <summary>
+        /// The controls built for one detected table; read back when the table mappings are applied.
+        /// </summary>
+        private sealed class TableMappingControlSet
+        {
+            public CheckBox? IsPositionTableCheckBox { get; set; }
+            public Dictionary<int, ComboBox> ColumnRoleBoxes { get; } = new();
+            public CheckBox? DefaultQuantityIsOneCheckBox { get; set; }
+            public CheckBox? UseDocumentTaxRateCheckBox { get; set; }
+            public TextBox? DefaultTaxRateTextBox { get; set; }
+            public ComboBox? DefaultUnitCodeComboBox { get; set; }
+        }
+
         private sealed class CandidateMatchInfo
         {
             public CandidateMatchInfo(DocumentFieldCandidate candidate, double score)
@@ -102,6 +110,8 @@ namespace tab2bill
         private sealed partial class CandidateChoiceItem
         {
             public DocumentFieldCandidate Candidate { get; set; }
+
+            public string DisplayText { get; set; } = string.Empty;
 
             /// <summary>
             /// ComboBox and ListBox show ToString when no template is set, so this text is what the

@@ -27,24 +27,12 @@ namespace tab2bill
     {
         private bool _suppressBuyerRefTextChanged;
         private bool _suppressCustomerExtTextChanged;
-        private WordReadResult _currentWordReadResult;
-        private InvoiceModel _detectedInvoice;
-        private InvoiceModel _currentInvoice;
-        private string _currentWordSourcePath;
-        private string _currentPdfSourcePath;
-        private BitmapSource _pdfBitmapSource;
-        private string _renderedPdfPath;
-        private double _pdfBaseWidth;
-        private double _pdfBaseHeight;
-        private PdfTextPage _currentPdfTextPage;
         private const int PdfPageGap = 28;
 
         private bool _isSelecting;
         private Point _selectionStartScaled;
-        private NetRect? _lastSelectionBaseRect;
         private bool _startupWorkflowHandled;
         private bool _skipWorkflowDialog;
-        private InvoiceModel _detectedFieldsOnlyInvoice;
         private string _lastExportedFilePath;
 
         private const double ZoomStep = 0.10;

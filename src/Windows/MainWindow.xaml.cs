@@ -7,11 +7,7 @@ using tab2bill.Exports;
 using tab2bill.Helpers;
 using tab2bill.Models;
 using tab2bill.Models.MasterData;
-using tab2bill.Models.MasterData.ViewModels;
 using tab2bill.Services;
-using tab2bill.Services.Logging;
-using tab2bill.Windows.MasterData;
-using tab2bill.Windows.MasterData.ViewModels;
 
 namespace tab2bill.Windows
 {
