@@ -360,7 +360,7 @@ public partial class MainWindow : Window
 
         templateDefinitionService.SaveTemplate(template);
 
-        LoadAvailableTemplates(selectTemplateId: template.Id, fallbackSearchText: template.Name);
+        LoadAvailableTemplates(preferredTemplateId: template.Id, preferredTemplateName: template.Name);
 
         MessageBox.Show(
             "Vorlage wurde gespeichert.",

@@ -59,7 +59,7 @@ public partial class MainWindow
             registrationName: _currentInvoice.CustomerRegistrationName,
             vatId: _currentInvoice.CustomerVatId,
             electronicAddress: _currentInvoice.CustomerElectronicAddress,
-            schemeId: _currentInvoice.CustomerElectronicAddressSchemeId);
+            electronicAddressSchemeId: _currentInvoice.CustomerElectronicAddressSchemeId);
 
         // Settings are keyed by customer profile and template definition together, so the same
         // customer can hold different references per template.
@@ -125,7 +125,7 @@ public partial class MainWindow
             registrationName: _currentInvoice.CustomerRegistrationName,
             vatId: _currentInvoice.CustomerVatId,
             electronicAddress: _currentInvoice.CustomerElectronicAddress,
-            schemeId: _currentInvoice.CustomerElectronicAddressSchemeId);
+            electronicAddressSchemeId: _currentInvoice.CustomerElectronicAddressSchemeId);
 
         var setting = templateSettingsService.Find(profile.Id, templateDefinitionId.Value);
         if (setting == null)
@@ -653,5 +653,87 @@ public partial class MainWindow
             .OrderByDescending(x => x.Score)
             .Select(x => x.Candidate)
             .FirstOrDefault();
+    }
+
+    /// <summary>
+    /// State of the prepaid-reference dialog: the window, its row panel and the working copy the
+    /// rows edit. Only the save handler writes the copy back to the invoice.
+    /// </summary>
+    private sealed class DialogContext
+    {
+        private readonly MainWindow _owner;
+        private List<PrecedingInvoiceReference> _rows = new();
+
+        public System.Windows.Window window = null!;
+        public StackPanel rowsPanel = null!;
+
+        public DialogContext(MainWindow owner)
+        {
+            _owner = owner;
+        }
+
+        public void RenderPrepaidRows(List<PrecedingInvoiceReference> rows)
+        {
+            _rows = rows;
+            rowsPanel.Children.Clear();
+
+            foreach (var row in rows)
+            {
+                var grid = new Grid { Margin = new Thickness(0, 0, 0, 6) };
+                for (int i = 0; i < 4; i++)
+                    grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+
+                AddField(grid, 0, "Rechnungsnummer", row.InvoiceNumber, v => row.InvoiceNumber = v);
+                AddField(grid, 1, "Rechnungsdatum", row.InvoiceDate, v => row.InvoiceDate = v);
+                AddField(grid, 2, "Betrag", row.Amount, v => row.Amount = v);
+                AddField(grid, 3, "Notiz", row.Note, v => row.Note = v);
+
+                var btnRemove = new Button { Content = "Entfernen", Padding = new Thickness(8, 2, 8, 2), VerticalAlignment = VerticalAlignment.Bottom };
+                btnRemove.Click += (_, _) =>
+                {
+                    _rows.Remove(row);
+                    RenderPrepaidRows(_rows);
+                };
+                Grid.SetColumn(btnRemove, 4);
+                grid.Children.Add(btnRemove);
+
+                rowsPanel.Children.Add(grid);
+            }
+        }
+
+        private static void AddField(Grid grid, int column, string label, string? value, Action<string> setValue)
+        {
+            var panel = new StackPanel { Margin = new Thickness(0, 0, 6, 0) };
+            panel.Children.Add(new TextBlock { Text = label });
+            var box = new TextBox { Text = value ?? string.Empty };
+            box.TextChanged += (_, _) => setValue(box.Text.Trim());
+            panel.Children.Add(box);
+            Grid.SetColumn(panel, column);
+            grid.Children.Add(panel);
+        }
+
+        public void BtnAddPrepaidRow_Click(object sender, RoutedEventArgs e)
+        {
+            _rows.Add(new PrecedingInvoiceReference());
+            RenderPrepaidRows(_rows);
+        }
+
+        public void BtnSavePrepaidReferences_Click(object sender, RoutedEventArgs e)
+        {
+            if (_owner._currentInvoice == null) return;
+
+            _owner._currentInvoice.PrecedingInvoices = _rows
+                .Where(x => !string.IsNullOrWhiteSpace(x.InvoiceNumber) || !string.IsNullOrWhiteSpace(x.InvoiceDate)
+                    || !string.IsNullOrWhiteSpace(x.Amount) || !string.IsNullOrWhiteSpace(x.Note))
+                .ToList();
+            _owner.RefreshInvoiceFieldList();
+            window.DialogResult = true;
+        }
+
+        public void BtnCancelPrepaidReferences_Click(object sender, RoutedEventArgs e)
+        {
+            window.DialogResult = false;
+        }
     }
 }

@@ -631,8 +631,8 @@ public partial class MainWindow : Window
 
             return fieldKey switch
             {
-                InvoiceFieldKey.CustomerAddress => 1.2 * lineMatch,
                 InvoiceFieldKey.CustomerName => 1.5 * lineMatch,
+                _ when CustomerAddressFields.Contains(fieldKey) => 1.2 * lineMatch,
                 _ => 0.3 * lineMatch,
             };
         }

@@ -313,16 +313,16 @@ namespace tab2bill
                     // whole table row is normalized, a single cell is taken as is, and free text
                     // takes the first amount in it.
                     return candidate.SourceType == DocumentSourceType.TableRow
-                        ? ExtractionMode.NormalizedAmount
+                        ? ExtractionMode.LastAmount
                         : candidate.SourceType == DocumentSourceType.TableCell
-                            ? ExtractionMode.TableCell
+                            ? ExtractionMode.ExactCell
                             : ExtractionMode.FirstAmount;
 
                 default:
                     // Reaching this branch with a null candidate throws, because SourceType is
                     // read without a null check. The same applies to the amount cases.
                     return candidate.SourceType == DocumentSourceType.TableCell
-                        ? ExtractionMode.TableCell
+                        ? ExtractionMode.ExactCell
                         : ExtractionMode.FullText;
             }
         }
@@ -371,7 +371,7 @@ namespace tab2bill
             // A null _currentInvoice passes nulls for all customer fields, and the resolver has to
             // accept that.
             return resolver.Resolve(
-                templateDefinitionId: templateDefinitionId,
+                templateId: templateDefinitionId,
                 customerName: _currentInvoice?.CustomerName,
                 customerStreet: _currentInvoice?.CustomerStreet,
                 customerHouseNumber: _currentInvoice?.CustomerHouseNumber,
@@ -507,9 +507,9 @@ namespace tab2bill
                 $"Kundendaten wurden gespeichert für:\n\n" +
                 $"{addressDisplay}\n\n" +
                 $"─────────────────────────────────\n\n" +
-                $"Eingetragener Firmenname:  {V(_currentInvoice.CustomerRegistrationName)}\n" +
-                $"Elektronische Adresse:     {V(_currentInvoice.CustomerElectronicAddress)}\n" +
-                $"USt-IdNr.:                 {V(_currentInvoice.CustomerVatId)}\n\n" +
+                $"Eingetragener Firmenname:  {ValueOrEmptyMarker(_currentInvoice.CustomerRegistrationName)}\n" +
+                $"Elektronische Adresse:     {ValueOrEmptyMarker(_currentInvoice.CustomerElectronicAddress)}\n" +
+                $"USt-IdNr.:                 {ValueOrEmptyMarker(_currentInvoice.CustomerVatId)}\n\n" +
                 $"Beim nächsten Öffnen einer Rechnung dieses Kunden werden die Werte automatisch vorbelegt.",
                 "Für Kunden gespeichert",
                 MessageBoxButton.OK,
