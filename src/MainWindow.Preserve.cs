@@ -488,6 +488,9 @@ public partial class MainWindow
             // The conflict warning is shown before the format choice; it does not stop the export.
             ShowMappedSourceConflictWarning(uiInvoice, "Export");
 
+            if (!CheckAndWarnPdfWordMismatch(isExport: true))
+                return;
+
             // The dialog is told whether a readable Word source exists, since the ZUGFeRD PDF is
             // built from that file.
             var formatDialog = new tab2bill.Windows.ExportFormatDialog(
