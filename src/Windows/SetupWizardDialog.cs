@@ -253,6 +253,19 @@ namespace tab2bill.Windows
 
         private void BtnBrowse_Click(object sender, RoutedEventArgs e)
         {
+            // Only accept a result when the dialog was confirmed. The field is filled in BuildUi,
+            // so the null check is just a guard.
+            var dir = ChooseFolder();
+            if (dir != null && _txtDataPath != null)
+                _txtDataPath.Text = dir;
+        }
+
+        /// <summary>
+        /// Shared with AppSettingsDialog: returns the chosen folder, or null when the dialog was
+        /// cancelled.
+        /// </summary>
+        internal static string? ChooseFolder()
+        {
             // Ordnerauswahl über OpenFileDialog: der Dateiname ist ein Platzhalter,
             // übernommen wird nur das gewählte Verzeichnis.
             var dlg = new OpenFileDialog
@@ -265,17 +278,14 @@ namespace tab2bill.Windows
                 ValidateNames = false,
             };
 
-            // Only accept a result when the dialog was confirmed. The field is filled in BuildUi,
-            // so the null check is just a guard.
-            if (dlg.ShowDialog() == true && _txtDataPath != null)
-            {
-                // The file name is only a placeholder, so its parent directory is the folder the
-                // user browsed to. Picking "C:\Ordner auswählen" yields "C:\". GetDirectoryName
-                // returns null for a bare root, which leaves the field empty; BtnNext_Click then
-                // rejects it.
-                var dir = System.IO.Path.GetDirectoryName(dlg.FileName);
-                _txtDataPath.Text = dir ?? "";
-            }
+            if (dlg.ShowDialog() != true)
+                return null;
+
+            // The file name is only a placeholder, so its parent directory is the folder the
+            // user browsed to. Picking "C:\Ordner auswählen" yields "C:\". GetDirectoryName
+            // returns null for a bare root, which leaves the field empty; CheckDataFolder then
+            // rejects it.
+            return System.IO.Path.GetDirectoryName(dlg.FileName) ?? "";
         }
 
         private void BtnNext_Click(object sender, RoutedEventArgs e)
@@ -284,38 +294,8 @@ namespace tab2bill.Windows
             // created folder name.
             var path = _txtDataPath?.Text?.Trim() ?? "";
 
-            // An empty or blank entry stops here: nothing is created and the settings stay
-            // unchanged.
-            if (string.IsNullOrWhiteSpace(path))
-            {
-                MessageBox.Show(
-                    "Bitte geben Sie einen Speicherordner an.",
-                    "Ordner fehlt",
-                    MessageBoxButton.OK,
-                    MessageBoxImage.Warning);
+            if (!CheckDataFolder(path))
                 return;
-            }
-
-            try
-            {
-                // CreateDirectory does nothing if the folder already exists and also creates
-                // missing parent folders. This one call therefore covers both "create" and "find",
-                // on local drives and network shares alike.
-                Directory.CreateDirectory(path);
-            }
-            catch
-            {
-                // Any failure (invalid characters, missing rights, unreachable share) lands here.
-                // The dialog stays open, and SetupCompleted is not written, so the user can
-                // correct the path.
-                MessageBox.Show(
-                    $"Der Ordner\n\n{path}\n\nkonnte nicht erstellt oder gefunden werden.\n\n" +
-                    "Bitte prüfen Sie den Pfad und Ihre Zugriffsrechte.",
-                    "Ordner nicht erreichbar",
-                    MessageBoxButton.OK,
-                    MessageBoxImage.Error);
-                return;
-            }
 
             // Load the existing settings first so that other saved values are kept; only the two
             // fields below change.
@@ -333,6 +313,48 @@ namespace tab2bill.Windows
             // is only reached after a successful save. Closing the window any other way returns
             // without a true result and saves nothing.
             DialogResult = true;
+        }
+
+        /// <summary>
+        /// Shared with AppSettingsDialog: creates or finds the folder and tells the user when that
+        /// fails.
+        /// </summary>
+        internal static bool CheckDataFolder(string path)
+        {
+            // An empty or blank entry stops here: nothing is created and the settings stay
+            // unchanged.
+            if (string.IsNullOrWhiteSpace(path))
+            {
+                MessageBox.Show(
+                    "Bitte geben Sie einen Speicherordner an.",
+                    "Ordner fehlt",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+                return false;
+            }
+
+            try
+            {
+                // CreateDirectory does nothing if the folder already exists and also creates
+                // missing parent folders. This one call therefore covers both "create" and "find",
+                // on local drives and network shares alike.
+                Directory.CreateDirectory(path);
+            }
+            catch
+            {
+                // Any failure (invalid characters, missing rights, unreachable share) lands here.
+                // The calling dialog stays open and saves nothing, so the user can correct the
+                // path.
+                MessageBox.Show(
+                    $"Der Ordner\n\n{path}\n\nkonnte nicht erstellt oder gefunden werden.\n\n" +
+                    "Bitte prüfen Sie den Pfad und Ihre Zugriffsrechte.",
+                    "Ordner nicht erreichbar",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return false;
+            }
+
+            return true;
         }
     }
 }
