@@ -337,12 +337,12 @@ public class InvoiceContextToInvoiceResolverService
     private void ApplyBankAccounts(InvoiceModel invoice, ResolvedInvoiceContextModel context)
     {
         // The allowed accounts always replace any accounts on the document, and an empty list
-        // clears them. The holder is taken from the account name.
+        // clears them.
         invoice.BankAccounts = context.AllowedBankAccounts
             .Select(x => new InvoiceBankAccountExportModel
             {
                 AccountName = x.AccountName,
-                AccountHolder = x.AccountName,
+                AccountHolder = x.AccountHolder,
                 BankName = x.BankName,
                 IBAN = x.IBAN,
                 BIC = x.BIC,
