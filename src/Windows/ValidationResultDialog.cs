@@ -35,8 +35,8 @@ public class ValidationResultDialog : Window
 
         Closed += (_, _) => _cts.Cancel();
         // Without a file nothing starts here; picking one starts the check.
-        if (validateOnOpen && _filePath != null)
-            Loaded += async (_, _) => await RunValidationAsync(filePath);
+        if (validateOnOpen && filePath is { } path)
+            Loaded += async (_, _) => await RunValidationAsync(path);
     }
 
     private void BuildUi(string? exportSuccessMessage)
