@@ -70,14 +70,15 @@ namespace tab2bill.Services
             context.AllowedBankAccounts = ResolveAllowedBankAccounts(masterData, effectiveTemplate);
 
             // The customer is identified by a key built from name and address, so a change in any
-            // of these fields gives a different key and no saved profile is found.
+            // of these fields gives a different key and no saved profile is found. A blank country
+            // counts as "DE", as CustomerProfileFactory stores it.
             var matchKey = CustomerProfileService.BuildMatchKey(
                 customerName,
                 customerStreet,
                 customerHouseNumber,
                 customerPostalCode,
                 customerCity,
-                customerCountry);
+                string.IsNullOrWhiteSpace(customerCountry) ? "DE" : customerCountry);
 
             var customerProfile = _customerProfileService.FindByMatchKey(matchKey);
             context.CustomerProfile = customerProfile;

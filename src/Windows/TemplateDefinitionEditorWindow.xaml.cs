@@ -633,8 +633,9 @@ namespace tab2bill.Windows
         }
 
         /// <summary>
-        /// Both lists are copied into new lists with new setting objects, so edits to the copy
-        /// never reach the caller's instances.
+        /// All lists are copied into new lists, the settings with new objects, so edits to the copy
+        /// never reach the caller's instances; the mapping objects, which this window never edits,
+        /// are shared.
         /// </summary>
         private static TemplateDefinitionModel CloneTemplate(TemplateDefinitionModel source)
         {
@@ -655,6 +656,8 @@ namespace tab2bill.Windows
                     RuleType = x.RuleType,
                     FixedValue = x.FixedValue
                 }).ToList(),
+                FieldMappings = new List<InvoiceFieldMapping>(source.FieldMappings),
+                TableMappings = new List<InvoiceTableMapping>(source.TableMappings),
                 IsActive = source.IsActive
             };
         }
