@@ -10,21 +10,9 @@ namespace tab2bill.Tests;
 [Collection("AppData")]
 public class AppSettingsTests : IDisposable
 {
-    private readonly string? _oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-    private readonly string _configHome = Directory.CreateTempSubdirectory("tab2bill-config-").FullName;
+    private readonly TempAppData _data = new();
 
-    public AppSettingsTests()
-    {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
-        AppSettingsService.InvalidateCache();
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldConfigHome);
-        AppSettingsService.InvalidateCache();
-        Directory.Delete(_configHome, recursive: true);
-    }
+    public void Dispose() => _data.Dispose();
 
     [Fact]
     public void Save_StoresDialogSettings_AndStartChecksFollowThem()
@@ -32,7 +20,7 @@ public class AppSettingsTests : IDisposable
         Assert.True(AppSettingsService.IsFirstRun());
         Assert.True(AppSettingsService.IsOnboardingPending());
 
-        var dataPath = Path.Combine(_configHome, "daten");
+        var dataPath = Path.Combine(_data.Root, "daten");
         var settings = AppSettingsService.Load();
         settings.SetupCompleted = true;
         settings.OnboardingCompleted = true;
@@ -41,7 +29,7 @@ public class AppSettingsTests : IDisposable
         AppSettingsService.Save(settings);
         AppSettingsService.InvalidateCache();
 
-        Assert.True(File.Exists(Path.Combine(_configHome, "tab2bill", "tab2bill.settings.json")));
+        Assert.True(File.Exists(Path.Combine(_data.Root, "tab2bill", "tab2bill.settings.json")));
         var reloaded = AppSettingsService.Load();
         Assert.Equal(dataPath, reloaded.DataPath);
         Assert.True(reloaded.SuppressMasterDataPrompt);

@@ -12,22 +12,14 @@ namespace tab2bill.Tests;
 [Collection("AppData")]
 public sealed class MasterDataTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("tab2bill-tests-").FullName;
-    private readonly string? _oldXdgConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+    private readonly TempAppData _data = new();
 
     public MasterDataTests()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _root);
-        AppSettingsService.InvalidateCache();
-        AppSettingsService.Save(new AppSettingsModel { DataPath = Path.Combine(_root, "data") });
+        AppSettingsService.Save(new AppSettingsModel { DataPath = Path.Combine(_data.Root, "data") });
     }
 
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldXdgConfigHome);
-        AppSettingsService.InvalidateCache();
-        Directory.Delete(_root, recursive: true);
-    }
+    public void Dispose() => _data.Dispose();
 
     [Fact]
     public void SavedMasterData_LoadsAndReachesTheExportModel()
@@ -48,7 +40,7 @@ public sealed class MasterDataTests : IDisposable
             BankAccounts = { account },
             PaymentTerms = { terms }
         });
-        Assert.True(File.Exists(Path.Combine(_root, "data", "masterdata.json")));
+        Assert.True(File.Exists(Path.Combine(_data.Root, "data", "masterdata.json")));
 
         // The template refers to the account and terms by Id, as stored templates do.
         var template = new TemplateDefinitionModel

@@ -9,11 +9,11 @@ namespace tab2bill.Tests;
 internal sealed class TempAppData : IDisposable
 {
     private readonly string? _previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-    private readonly string _root = Directory.CreateTempSubdirectory("tab2bill-tests-").FullName;
+    public string Root { get; } = Directory.CreateTempSubdirectory("tab2bill-tests-").FullName;
 
     public TempAppData()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _root);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
         AppSettingsService.InvalidateCache();
     }
 
@@ -21,6 +21,6 @@ internal sealed class TempAppData : IDisposable
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _previous);
         AppSettingsService.InvalidateCache();
-        Directory.Delete(_root, true);
+        Directory.Delete(Root, true);
     }
 }
