@@ -707,7 +707,7 @@ namespace tab2bill.Exports
             return normalized;
         }
 
-        private static string? TryNormalizeCiiDate(string? value)
+        internal static string? TryNormalizeCiiDate(string? value)
         {
             if (string.IsNullOrWhiteSpace(value))
                 return null;
@@ -748,7 +748,7 @@ namespace tab2bill.Exports
             return parsed.Value;
         }
 
-        private static decimal? ParseOptionalAmount(string? value)
+        internal static decimal? ParseOptionalAmount(string? value)
         {
             if (string.IsNullOrWhiteSpace(value))
                 return null;
@@ -777,7 +777,7 @@ namespace tab2bill.Exports
             return parsed.Value;
         }
 
-        private static decimal? ParseOptionalTaxRate(string? value)
+        internal static decimal? ParseOptionalTaxRate(string? value)
         {
             if (string.IsNullOrWhiteSpace(value))
                 return null;

@@ -430,7 +430,7 @@ namespace tab2bill.Services
             return number.ToString("0.##", CultureInfo.InvariantCulture).Replace('.', ',');
         }
 
-        private static string NormalizePercentString(string value)
+        internal static string NormalizePercentString(string value)
         {
             if (!TryParsePercent(value, out decimal percent))
                 return null;
