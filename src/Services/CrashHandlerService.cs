@@ -137,12 +137,20 @@ namespace tab2bill.Services
         // Protokoll
         // ------------------------------------------------------------------
 
-        private static string BuildReport(Exception ex, string source)
+        /// <summary>
+        /// The program's version as the crash report and the About dialog show it.
+        /// </summary>
+        internal static string GetAppVersion()
         {
             var asm = Assembly.GetExecutingAssembly();
-            var version = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
-                          ?? asm.GetName().Version?.ToString()
-                          ?? "unbekannt";
+            return asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+                   ?? asm.GetName().Version?.ToString()
+                   ?? "unbekannt";
+        }
+
+        private static string BuildReport(Exception ex, string source)
+        {
+            var version = GetAppVersion();
 
             var sb = new StringBuilder();
             sb.AppendLine("===== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " =====");
