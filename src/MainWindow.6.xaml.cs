@@ -128,8 +128,17 @@ public partial class MainWindow : Window
             templateDefinitionService.SaveTemplate(template);
 
             // Reloading the list keeps the saved template selected, using its Id first and its
-            // name as the fallback search text.
-            LoadAvailableTemplates(template.Id, template.Name);
+            // name as the fallback search text. The reselection must not apply the template again,
+            // which would replace the user's field mappings with the template's stored ones.
+            _suppressTemplateSelectionApply = true;
+            try
+            {
+                LoadAvailableTemplates(template.Id, template.Name);
+            }
+            finally
+            {
+                _suppressTemplateSelectionApply = false;
+            }
         }
         catch (Exception ex)
         {
@@ -430,6 +439,12 @@ public partial class MainWindow : Window
         // Selection changes raised while the window is still initializing are ignored.
         if (!IsLoaded)
             return;
+
+        if (_suppressTemplateSelectionApply)
+        {
+            UpdateActiveTemplateBadge();
+            return;
+        }
 
         var selectedTemplate = GetSelectedTemplateItem();
 

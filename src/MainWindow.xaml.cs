@@ -27,6 +27,7 @@ namespace tab2bill
     {
         private bool _suppressBuyerRefTextChanged;
         private bool _suppressCustomerExtTextChanged;
+        private bool _suppressTemplateSelectionApply;
         private const int PdfPageGap = 28;
 
         private bool _isSelecting;
