@@ -72,9 +72,10 @@ namespace tab2bill
                     // Each strip is painted white across the full composed width first.
                     // Transparent page areas, and the space to the right of pages narrower than
                     // the widest one, then show white instead of grey.
+                    using var whitePaint = new SKPaint { Color = SKColors.White };
                     canvas.DrawRect(
                         new SKRect(0, offsetY, composedWidth, offsetY + pageBitmap.Height),
-                        new SKPaint { Color = SKColors.White });
+                        whitePaint);
 
                     canvas.DrawBitmap(pageBitmap, 0, offsetY);
 

@@ -206,6 +206,11 @@ namespace tab2bill
             if (best.Score >= 5.0)
                 return true;
 
+            // A second hit at zero or below is no rival, so the one-hit threshold applies; the
+            // ratio below only means something for a positive second score.
+            if (second.Score <= 0)
+                return best.Score >= 2.0;
+
             // deutlich besser als Zweitplatzierter
             return best.Score >= (second.Score * 1.55);
         }

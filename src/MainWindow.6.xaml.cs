@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         return $"{mapping.Columns.Count}:{headerSignature}";
     }
 
-    private void ApplyTableMappingsFromUi()
+    private void ApplyTableMappingsFromUi(bool persistToActiveTemplate = true)
     {
         if (_currentWordReadResult == null)
             return;
@@ -98,8 +98,10 @@ public partial class MainWindow : Window
         BuildTableMappingUi();
         RefreshInvoiceLinePreview();
         // Persisting comes last; a save failure is reported as a warning only and does not roll
-        // back the session state set above.
-        PersistTableMappingsToActiveTemplate();
+        // back the session state set above. Saving a template stores the mappings itself, once
+        // the user has confirmed it.
+        if (persistToActiveTemplate)
+            PersistTableMappingsToActiveTemplate();
     }
 
     /// <summary>
@@ -306,8 +308,9 @@ public partial class MainWindow : Window
         }
 
         // Applies pending table edits first, so the conflict check and the saved template both see
-        // the current UI state.
-        ApplyTableMappingsFromUi();
+        // the current UI state; nothing is written to the selected template before the save is
+        // confirmed.
+        ApplyTableMappingsFromUi(persistToActiveTemplate: false);
 
         var invoiceForConflictCheck = BuildInvoiceFromUi();
         ShowMappedSourceConflictWarning(invoiceForConflictCheck, "Speichern der Vorlage");

@@ -438,10 +438,10 @@ public partial class MainWindow
         footer.Children.Add(btnSave);
         footer.Children.Add(btnCancel);
 
-        // The footer is docked bottom; being added after the top-docked scroll area, it would
-        // otherwise take the remaining space itself.
+        // The footer is docked bottom and placed before the scroll area, so it is laid out first
+        // and the scroll area, as the last child, only fills the height that is left.
         System.Windows.Controls.DockPanel.SetDock(footer, System.Windows.Controls.Dock.Bottom);
-        root.Children.Add(footer);
+        root.Children.Insert(root.Children.IndexOf(scroll), footer);
 
         window.Content = root;
         // Modal: returns only after the dialog closes, so callers can refresh the card afterwards.

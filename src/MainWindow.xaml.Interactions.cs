@@ -648,7 +648,7 @@ public partial class MainWindow : Window
         var cleaned = text.Trim();
 
         // enge Spaces um Zahlen/Punkt/Komma entfernen
-        cleaned = Regex.Replace(cleaned, @"(?<=\d)\s+(?=\d)", "");
+        cleaned = Regex.Replace(cleaned, AmountTextHelper.ThousandsGroupSpacePattern, "");
         cleaned = Regex.Replace(cleaned, @"(?<=\d)\s+(?=[\.,])", "");
         cleaned = Regex.Replace(cleaned, @"(?<=[\.,])\s+(?=\d)", "");
 
@@ -798,7 +798,7 @@ public partial class MainWindow : Window
         return fieldKey switch
         {
             InvoiceFieldKey.SupplierName =>
-                text.Contains("steuerberatung") || text.Contains("kanzlei") || text.Contains("gmbh") || text.Contains("ag") ? 1.4 : 0,
+                text.Contains("steuerberatung") || text.Contains("kanzlei") || text.Contains("gmbh") || Regex.IsMatch(text, @"\bag\b") ? 1.4 : 0,
             InvoiceFieldKey.CustomerName =>
                 text.Contains("herrn") || text.Contains("frau") ? 0.8 : 0,
             InvoiceFieldKey.InvoiceNumber =>

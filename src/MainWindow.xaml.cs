@@ -70,11 +70,11 @@ namespace tab2bill
             v = Regex.Replace(v, @"(?<=\d)\s+(?=[\.,])", "");
             v = Regex.Replace(v, @"(?<=[\.,])\s+(?=\d)", "");
 
-            // A German-format amount with exactly two decimals after a comma, e.g. "1.234,56" or
-            // "99,00". A plain integer without ",dd" does not match, so input such as "100 EUR" is
+            // A German-format amount with exactly two decimals after a comma, e.g. "1.234,56",
+            // "99,00" or "-12,50". A plain integer without ",dd" does not match, so input such as "100 EUR" is
             // returned trimmed but otherwise unchanged.
             var match =
-                Regex.Match(v, @"\d{1,3}(?:[.\s]?\d{3})*(?:,\d{2})|\d+(?:,\d{2})");
+                Regex.Match(v, @"-?\d{1,3}(?:[.\s]?\d{3})*(?:,\d{2})|-?\d+(?:,\d{2})");
 
             if (!match.Success)
                 return v;
@@ -530,9 +530,10 @@ namespace tab2bill
             var city = _currentInvoice.CustomerCity?.Trim() ?? "";
             var country = _currentInvoice.CustomerCountry?.Trim() ?? "";
 
-            // The house number is appended only when the street does not already contain it. This
-            // avoids outputs like "Hauptstr. 5 5".
-            var street2 = !string.IsNullOrWhiteSpace(housenumber) && !street.Contains(housenumber)
+            // The house number is appended only when the street does not already contain it as a
+            // number of its own. This avoids outputs like "Hauptstr. 5 5", while "1" is still added
+            // to a street holding "17".
+            var street2 = !string.IsNullOrWhiteSpace(housenumber) && !Regex.IsMatch(street, $@"(?<!\d){Regex.Escape(housenumber)}(?!\d)")
                 ? $"{street} {housenumber}".Trim()
                 : street;
 

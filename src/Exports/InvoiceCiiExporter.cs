@@ -249,14 +249,15 @@ namespace tab2bill.Exports
         {
             var seller = new XElement(Ram + "SellerTradeParty");
 
-            // SupplierName is used both as the party Name and as the contact PersonName; if it is
-            // blank, both are omitted.
-            if (!string.IsNullOrWhiteSpace(invoice.SupplierName))
-                seller.Add(new XElement(Ram + "Name", invoice.SupplierName!.Trim()));
+            // SupplierName is used both as the party Name and as the contact PersonName. The Name is
+            // mandatory, so a blank SupplierName falls back to the registered name there, while
+            // the PersonName is then omitted.
+            string sellerRegistrationName = RequireField(invoice.SupplierRegistrationName, "Lieferant - Eingetragener Firmenname (BT-27)");
+            seller.Add(new XElement(Ram + "Name",
+                string.IsNullOrWhiteSpace(invoice.SupplierName) ? sellerRegistrationName : invoice.SupplierName!.Trim()));
 
             seller.Add(new XElement(Ram + "SpecifiedLegalOrganization",
-                new XElement(Ram + "TradingBusinessName",
-                    RequireField(invoice.SupplierRegistrationName, "Lieferant - Eingetragener Firmenname (BT-27)"))));
+                new XElement(Ram + "TradingBusinessName", sellerRegistrationName)));
 
             var contact = new XElement(Ram + "DefinedTradeContact");
             if (!string.IsNullOrWhiteSpace(invoice.SupplierName))
@@ -309,12 +310,13 @@ namespace tab2bill.Exports
         {
             var buyer = new XElement(Ram + "BuyerTradeParty");
 
-            if (!string.IsNullOrWhiteSpace(invoice.CustomerName))
-                buyer.Add(new XElement(Ram + "Name", invoice.CustomerName!.Trim()));
+            // The Name is mandatory, so a blank CustomerName falls back to the registered name.
+            string buyerRegistrationName = RequireField(invoice.CustomerRegistrationName, "Kunde - Eingetragener Firmenname (BT-44)");
+            buyer.Add(new XElement(Ram + "Name",
+                string.IsNullOrWhiteSpace(invoice.CustomerName) ? buyerRegistrationName : invoice.CustomerName!.Trim()));
 
             buyer.Add(new XElement(Ram + "SpecifiedLegalOrganization",
-                new XElement(Ram + "TradingBusinessName",
-                    RequireField(invoice.CustomerRegistrationName, "Kunde - Eingetragener Firmenname (BT-44)"))));
+                new XElement(Ram + "TradingBusinessName", buyerRegistrationName)));
 
             buyer.Add(BuildPostalAddress(
                 invoice.CustomerStreet,
@@ -390,9 +392,11 @@ namespace tab2bill.Exports
             }
 
             // If the street already ends with the number, it is not appended again: "Hauptstr. 5"
-            // with "5" stays "Hauptstr. 5", while "Hauptstr." with "5" becomes "Hauptstr. 5".
+            // with "5" stays "Hauptstr. 5", while "Hauptstr." with "5" becomes "Hauptstr. 5". A
+            // digit before the match means it is only the tail of a longer number, as "7" in "B 17".
             if (streetValue.EndsWith(" " + houseValue, StringComparison.Ordinal) ||
-                streetValue.EndsWith(houseValue, StringComparison.Ordinal))
+                (streetValue.EndsWith(houseValue, StringComparison.Ordinal) &&
+                 (streetValue.Length == houseValue.Length || !char.IsDigit(streetValue[streetValue.Length - houseValue.Length - 1]))))
             {
                 return streetValue;
             }
@@ -463,7 +467,20 @@ namespace tab2bill.Exports
             foreach (var item in BuildPaymentMeans(invoice))
                 settlement.Add(item);
 
-            settlement.Add(BuildApplicableTradeTax(invoice, netAmount, vatAmount, documentTaxRate));
+            // One tax breakdown per VAT rate of the lines, so every line rate has its breakdown.
+            // Lines at one rate, or none, give a single breakdown over the document amounts.
+            var rateGroups = (invoice.Lines ?? new List<InvoiceLine>()).Where(x => x != null)
+                .GroupBy(x => ParseOptionalTaxRate(x.TaxRate) ?? documentTaxRate)
+                .ToList();
+            if (rateGroups.Count <= 1)
+                settlement.Add(BuildApplicableTradeTax(invoice, netAmount, vatAmount, rateGroups.FirstOrDefault()?.Key ?? documentTaxRate));
+            else
+                foreach (var group in rateGroups)
+                {
+                    decimal basis = group.Sum(x => ParseOptionalAmount(x.LineTotal) ?? 0m);
+                    settlement.Add(BuildApplicableTradeTax(invoice, basis,
+                        decimal.Round(basis * group.Key / 100m, 2, MidpointRounding.AwayFromZero), group.Key));
+                }
 
             var billingPeriod = BuildBillingPeriod(invoice);
             if (billingPeriod != null)
@@ -550,8 +567,8 @@ namespace tab2bill.Exports
                     RequireField(invoice.TaxExemptionReason, "Steuerbefreiungsgrund (BT-120) bei Steuerkategorie " + catCode)));
             }
 
-            // There is a single tax breakdown whose basis is the document net amount, with the
-            // rate of the document, not of the individual lines.
+            // The basis and rate are the ones handed in: the document net amount, or the line
+            // totals of one rate when the lines carry several rates.
             tax.Add(new XElement(Ram + "BasisAmount", FormatAmount(netAmount)));
             tax.Add(new XElement(Ram + "CategoryCode", catCode));
 

@@ -44,8 +44,8 @@ public static class TaxExemptionPresets
     };
 
     /// <summary>
-    /// Order is the combobox order; None stays first. Codes are not unique: "VATEX-EU-O" and
-    /// "VATEX-EU-79-C" each appear twice, so a lookup by code returns the first listed entry.
+    /// Order is the combobox order; None stays first. Codes are not unique: "VATEX-EU-O" appears
+    /// twice, so a lookup by code returns the first listed entry.
     /// </summary>
     public static readonly List<Preset> All = new()
     {
@@ -56,7 +56,7 @@ public static class TaxExemptionPresets
         new() { DisplayName = "Ausfuhrlieferung in Drittland (steuerfrei)", Reason = "Steuerfreie Ausfuhrlieferung gemäß §4 Nr. 1a UStG", Code = "VATEX-EU-G", TaxCategoryCode = "G" },
         new() { DisplayName = "Außerhalb Geltungsbereich der MwSt", Reason = "Außerhalb des Geltungsbereichs der Mehrwertsteuer", Code = "VATEX-EU-O", TaxCategoryCode = "O" },
         new() { DisplayName = "Heilberufe (steuerfrei nach §4 Nr. 14 UStG)", Reason = "Steuerfrei nach §4 Nr. 14 UStG (Heilberufe)", Code = "VATEX-EU-132", TaxCategoryCode = "E" },
-        new() { DisplayName = "Vermietung/Verpachtung (steuerfrei nach §4 Nr. 12 UStG)", Reason = "Steuerfrei nach §4 Nr. 12 UStG (Vermietung/Verpachtung)", Code = "VATEX-EU-79-C", TaxCategoryCode = "E" },
+        new() { DisplayName = "Vermietung/Verpachtung (steuerfrei nach §4 Nr. 12 UStG)", Reason = "Steuerfrei nach §4 Nr. 12 UStG (Vermietung/Verpachtung)", Code = "VATEX-EU-135-1", TaxCategoryCode = "E" },
         new() { DisplayName = "Sonstige Steuerbefreiung (Text frei eintragen)", Reason = "", Code = "VATEX-EU-79-C", TaxCategoryCode = "E" },
     };
 

@@ -14,8 +14,16 @@ namespace tab2bill.Services
         internal const string AmountPattern = @"(?<!\d)-?(?:\d{1,3}(?:[.\s]\d{3})+|\d+),\d{2}(?!\d)";
 
         /// <summary>
-        /// Collapses whitespace, then removes spaces between digits and around separators, so "1
-        /// 234 , 56" becomes "1234,56" before matching.
+        /// A space between a group of one to three digits that does not follow a separator and a
+        /// group of exactly three digits, as in "1 234,56".
+        /// </summary>
+        internal const string ThousandsGroupSpacePattern = @"(?<=(?<![\d,.])\d{1,3})\s+(?=\d{3}(?!\d))";
+
+        /// <summary>
+        /// Collapses whitespace, then removes spaces inside thousands groups and around separators,
+        /// so "1 234 , 56" becomes "1234,56" before matching. A space before a number that is not a
+        /// three-digit group, or after decimals, stays, so "3 45,50" or "45,50 546,00" keep their
+        /// two numbers apart.
         /// </summary>
         public static string NormalizeAmountText(string text)
         {
@@ -26,7 +34,7 @@ namespace tab2bill.Services
                 Regex.Replace(
                     Regex.Replace(
                         Regex.Replace(text, @"\s+", " "),
-                        @"(?<=\d)\s+(?=\d)",
+                        ThousandsGroupSpacePattern,
                         ""),
                     @"(?<=\d)\s+(?=[\.,])",
                     ""),

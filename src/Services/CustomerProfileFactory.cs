@@ -22,7 +22,7 @@ namespace tab2bill.Services
             {
                 DisplayName = !string.IsNullOrWhiteSpace(displayName)
                     ? displayName.Trim()
-                    : name ?? string.Empty,
+                    : name?.Trim() ?? string.Empty,
 
                 Name = name?.Trim() ?? string.Empty,
                 Street = street?.Trim() ?? string.Empty,
@@ -37,7 +37,7 @@ namespace tab2bill.Services
                     houseNumber,
                     postalCode,
                     city,
-                    country)
+                    string.IsNullOrWhiteSpace(country) ? "DE" : country)
             };
         }
     }

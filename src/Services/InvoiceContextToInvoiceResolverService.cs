@@ -137,7 +137,7 @@ public class InvoiceContextToInvoiceResolverService
         if (fieldDefinition != null &&
             _fieldSettingResolverService.ResolveSourceType(context.Template, fieldDefinition) == TemplateFieldSourceType.MasterData)
         {
-            var supplier = context.MasterData.Supplier;
+            var supplier = context.MasterData?.Supplier;
             if (supplier != null)
             {
                 // While the whole supplier block comes from master data, each non-null master
@@ -168,13 +168,13 @@ public class InvoiceContextToInvoiceResolverService
             supplierNameFieldDefinition != null &&
             _fieldSettingResolverService.ResolveSourceType(context.Template, supplierNameFieldDefinition) == TemplateFieldSourceType.MasterData)
         {
-            invoice.SupplierName = context.MasterData.Supplier?.Name ?? invoice.SupplierName;
+            invoice.SupplierName = context.MasterData?.Supplier?.Name ?? invoice.SupplierName;
             invoice.IsSupplierNameDetected = false;
         }
 
         // This fallback runs whatever the template source is. It fills only blank or whitespace
-        // fields from master data and never overwrites a value that is present. It uses ?. because
-        // MasterData may be null here.
+        // fields from master data and never overwrites a value that is present. Like the branches
+        // above, it uses ?. because MasterData may be null.
         var masterSupplier = context.MasterData?.Supplier;
         if (masterSupplier != null)
         {

@@ -71,8 +71,9 @@ namespace tab2bill.Services
         }
 
         /// <summary>
-        /// A row counts as a note only if it has description and extra info but neither a positive
-        /// total nor a positive unit price. A zero or negative amount still counts as a note.
+        /// A row counts as a note only if it has description and extra info but neither a non-zero
+        /// total nor a non-zero unit price. A zero amount still counts as a note; a negative one,
+        /// such as a discount, is a real item.
         /// </summary>
         private static bool IsSupportLine(InvoiceLine line)
         {
@@ -81,8 +82,8 @@ namespace tab2bill.Services
 
             bool hasDescription = !string.IsNullOrWhiteSpace(line.Description);
             bool hasAdditionalInfo = !string.IsNullOrWhiteSpace(line.AdditionalInfo);
-            bool hasLineTotal = TryParseAmount(line.LineTotal, out decimal lineTotal) && lineTotal > 0m;
-            bool hasUnitPrice = TryParseAmount(line.UnitPrice, out decimal unitPrice) && unitPrice > 0m;
+            bool hasLineTotal = TryParseAmount(line.LineTotal, out decimal lineTotal) && lineTotal != 0m;
+            bool hasUnitPrice = TryParseAmount(line.UnitPrice, out decimal unitPrice) && unitPrice != 0m;
 
             // Nur Fälle mit Zusatzinfo, aber ohne echten Rechnungswert sicher absorbieren.
             return hasDescription && hasAdditionalInfo && !hasLineTotal && !hasUnitPrice;

@@ -133,7 +133,7 @@ namespace tab2bill.Services
         {
             string description = NormalizeText(GetFirstValueByRole(cells, mapping, TableColumnRole.Description));
             string quantity = NormalizeNumberString(GetFirstValueByRole(cells, mapping, TableColumnRole.Quantity));
-            string unitPrice = NormalizeAmountString(GetFirstValueByRole(cells, mapping, TableColumnRole.UnitPrice));
+            string unitPrice = NormalizeUnitPriceString(GetFirstValueByRole(cells, mapping, TableColumnRole.UnitPrice));
             // The last filled total column is used, because with several total columns the
             // rightmost is taken as the final amount.
             string lineTotal = NormalizeAmountString(GetLastValueByRole(cells, mapping, TableColumnRole.LineTotal));
@@ -188,7 +188,7 @@ namespace tab2bill.Services
 
             if (!hasLineTotal && hasQuantity && hasUnitPrice)
             {
-                if (TryParseNumber(quantity, out decimal qty) && TryParseAmount(unitPrice, out decimal price))
+                if (TryParseNumber(quantity, out decimal qty) && TryParseNumber(unitPrice, out decimal price))
                 {
                     // E.g. 3 × 0,335 = 1,005, rounded to "1,01".
                     decimal total = Math.Round(qty * price, 2, MidpointRounding.AwayFromZero);
@@ -293,10 +293,10 @@ namespace tab2bill.Services
 
             string firstNonEmptyCell = row.Cells.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x))?.Trim().ToLowerInvariant() ?? string.Empty;
 
-            // This is a plain substring match, so "netto" also matches inside longer words, and
-            // "ust" matches any word containing it. The checks below limit the damage.
+            // A keyword counts only at the start of a word, so "netto" matches "Nettobetrag", but
+            // "ust" does not match inside "Industriereinigung".
             bool containsSummaryKeyword = SummaryKeywords.Any(k =>
-                text.Contains(k, StringComparison.OrdinalIgnoreCase));
+                Regex.IsMatch(text, @"\b" + Regex.Escape(k)));
 
             bool startsWithSummaryKeyword = SummaryKeywords.Any(k =>
                 firstNonEmptyCell.StartsWith(k, StringComparison.OrdinalIgnoreCase));
@@ -420,6 +420,19 @@ namespace tab2bill.Services
                 return null;
 
             return amount.ToString("0.00", CultureInfo.InvariantCulture).Replace('.', ',');
+        }
+
+        /// <summary>
+        /// Like an amount, but a unit price with three or four decimals keeps them, e.g. "0,335",
+        /// so the line total computed from it is rounded only once.
+        /// </summary>
+        private static string NormalizeUnitPriceString(string value)
+        {
+            Match m = Regex.Match(value ?? string.Empty, @"(?<![\d,])-?\d+(?:\.\d{3})*,\d{3,4}(?!\d)");
+            if (!m.Success || !TryParseNumber(m.Value, out decimal price))
+                return NormalizeAmountString(value);
+
+            return price.ToString("0.00##", CultureInfo.InvariantCulture).Replace('.', ',');
         }
 
         private static string NormalizeNumberString(string value)

@@ -319,9 +319,11 @@ namespace tab2bill.Services
 
                 int stop = end + tagLength;
 
-                // Eine vorausgehende XML-Deklaration (<?xml …?>) wird mit einbezogen.
+                // Eine vorausgehende XML-Deklaration (<?xml …?>) wird mit einbezogen, aber nur,
+                // wenn zwischen ihr und dem Wurzel-Element nichts als Leerraum steht.
                 int declStart = ascii.LastIndexOf("<?xml", idx, StringComparison.Ordinal);
-                if (declStart < 0) { declStart = idx; }
+                int declEnd = declStart < 0 ? -1 : ascii.IndexOf("?>", declStart, StringComparison.Ordinal);
+                if (declEnd < 0 || declEnd > idx || !string.IsNullOrWhiteSpace(ascii[(declEnd + 2)..idx])) { declStart = idx; }
                 return ascii.Substring(declStart, stop - declStart);
             }
             catch

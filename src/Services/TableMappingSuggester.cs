@@ -129,6 +129,10 @@ public static class TableMappingSuggester
             "gegenstand",
             "position");
 
+    /// <summary>
+    /// A header with "preis" is never a quantity, so "Stückpreis" or "Stundenpreis" reach the
+    /// unit-price check.
+    /// </summary>
     private static bool LooksLikeQuantityHeader(string header)
         => ContainsAny(header,
             "menge",
@@ -137,7 +141,8 @@ public static class TableMappingSuggester
             "tage",
             "stk",
             "stück",
-            "std");
+            "std")
+           && !header.Contains("preis");
 
     /// <summary>
     /// "ep" and "einzel" match as substrings, and any header with "preis" counts unless it also

@@ -537,8 +537,8 @@ namespace tab2bill.Windows
                     };
 
                     // CustomerCountry gets an editable country list in place of a plain text box.
-                    // Its initial text is "DE" when nothing is stored, and because that value is
-                    // not blank, saving always writes a setting for this field.
+                    // It starts empty when nothing is stored, so saving writes no setting for an
+                    // untouched box and a child template keeps inheriting its parent's country.
                     if (field.FieldKey == "CustomerCountry")
                     {
                         var cmb = new ComboBox
@@ -546,7 +546,7 @@ namespace tab2bill.Windows
                             MinWidth   = 180,
                             IsEditable = true,
                             ItemsSource = CountryCodes.All,
-                            Text       = existing?.FixedValue ?? "DE"
+                            Text       = existing?.FixedValue ?? string.Empty
                         };
                         Grid.SetColumn(cmb, 3);
                         row.Children.Add(cmb);
