@@ -81,6 +81,49 @@ public sealed class ExportAndValidationTests : IDisposable
     }
 
     [Fact]
+    public void ExportedCiiXml_BreaksTaxDownPerLineRate_AndNamesPartiesByRegisteredNameWhenShortNameBlank()
+    {
+        var model = new InvoiceExportModel
+        {
+            ProfileName = "urn:fdc:peppol.eu:2017:poacc:billing:01:1.0", InvoiceTypeCode = "380", CurrencyCode = "EUR", TaxCategoryCode = "S",
+            SupplierRegistrationName = "Muster GmbH", SupplierPostalCode = "10115", SupplierCity = "Berlin", SupplierCountry = "DE",
+            SupplierPhone = "030 1", SupplierElectronicAddress = "r@muster.de",
+            CustomerRegistrationName = "Kunde AG", CustomerPostalCode = "80331", CustomerCity = "München", CustomerCountry = "DE",
+            CustomerElectronicAddress = "ap@kunde.de", BuyerReference = "991-1",
+            InvoiceNumber = "R-2", InvoiceDate = "15.03.2024", NetAmount = "300,00", VatAmount = "45,00", TotalAmount = "345,00", DocumentTaxRate = "19",
+            Lines =
+            {
+                new InvoiceLine { Description = "Beratung", LineTotal = "200,00", TaxRate = "19%", UnitCode = "C62" },
+                new InvoiceLine { Description = "Fachbuch", LineTotal = "100,00", TaxRate = "7%", UnitCode = "C62" }
+            }
+        };
+        var path = Path.Combine(_dir, "zwei-saetze.xml");
+
+        InvoiceCiiExporter.ExportSimpleXml(model, path);
+
+        var doc = XDocument.Load(path);
+        Assert.Equal("Muster GmbH", doc.Descendants(Ram + "SellerTradeParty").Single().Element(Ram + "Name")?.Value);
+        Assert.Equal("Kunde AG", doc.Descendants(Ram + "BuyerTradeParty").Single().Element(Ram + "Name")?.Value);
+        var breakdowns = doc.Descendants(Ram + "ApplicableHeaderTradeSettlement").Single().Elements(Ram + "ApplicableTradeTax");
+        Assert.Equal(new[] { "19.00|200.00|38.00", "7.00|100.00|7.00" }, breakdowns.Select(t =>
+            $"{t.Element(Ram + "RateApplicablePercent")!.Value}|{t.Element(Ram + "BasisAmount")!.Value}|{t.Element(Ram + "CalculatedAmount")!.Value}"));
+    }
+
+    [Fact]
+    public void PrepareLinesForExport_KeepsNegativeDiscountRow_FoldsZeroNoteRowIntoNextItem()
+    {
+        var lines = InvoiceLineExportPreparationService.PrepareLinesForExport(new[]
+        {
+            new InvoiceLine { RowIndex = 1, Description = "Hinweis", AdditionalInfo = "Lieferung frei Haus" },
+            new InvoiceLine { RowIndex = 2, Description = "Beratung", LineTotal = "100,00" },
+            new InvoiceLine { RowIndex = 3, Description = "Rabatt", AdditionalInfo = "Treuerabatt", UnitPrice = "-10,00", LineTotal = "-10,00" }
+        });
+
+        Assert.Equal(new[] { "Beratung|Zusatzzeilen: Hinweis | Lieferung frei Haus", "Rabatt|Treuerabatt" },
+            lines.Select(x => $"{x.Description}|{x.AdditionalInfo}"));
+    }
+
+    [Fact]
     public void AnalyzeFile_MalformedXml_GivesFinding()
     {
         var path = Path.Combine(_dir, "kaputt.xml");

@@ -94,4 +94,32 @@ public class InvoiceParserTests
         Assert.Equal(new[] { "Beratung|800,00|19%", "Reisekosten|50,00|19%" },
             lines.Select(x => $"{x.Description}|{x.LineTotal}|{x.TaxRate}"));
     }
+
+    [Fact]
+    public void SuggestedMappings_ReadPriceHeadersAsUnitPrice_KeepPreciseUnitPricesAndItemsWithKeywordInsideAWord()
+    {
+        var path = TestDocx.Create(
+            new[] { "Rechnung" },
+            new[]
+            {
+                new[] { "Beschreibung", "Menge", "Stückpreis", "Gesamt" },
+                new[] { "Schrauben", "3", "0,335", "" },
+                new[] { "Industriereinigung", "2", "", "90,00" }
+            },
+            new[]
+            {
+                new[] { "Leistung", "Stunden", "Stundenpreis" },
+                new[] { "Montage", "2", "45,00" }
+            });
+
+        var readResult = WordReader.Read(path);
+        File.Delete(path);
+        var invoice = InvoiceParser.Parse(readResult);
+        var lines = InvoiceLineCompositionService.BuildLines(readResult.Tables, invoice.TableMappings, "19 %");
+
+        Assert.Equal(new[] { TableColumnRole.UnitPrice, TableColumnRole.UnitPrice },
+            invoice.TableMappings.Select(m => m.Columns.Single(c => c.ColumnIndex == 2).Role));
+        Assert.Equal(new[] { "Schrauben|0,335|1,01", "Industriereinigung||90,00", "Montage|45,00|90,00" },
+            lines.Select(x => $"{x.Description}|{x.UnitPrice}|{x.LineTotal}"));
+    }
 }

@@ -35,6 +35,22 @@ public class MappingAndTemplateTests : IDisposable
         Assert.True(invoice.IsTotalAmountDetected);
     }
 
+    // A quantity or another amount just before an amount stays a number of its own.
+    [Theory]
+    [InlineData(ExtractionMode.FirstAmount, "45,50")]
+    [InlineData(ExtractionMode.LastAmount, "136,50")]
+    public void AmountMappingKeepsNeighbouringNumbersApart(ExtractionMode mode, string expected)
+    {
+        var document = Document("RE-1001", "Beratung", "1.000,00");
+        document.Blocks[1].Text = "3 45,50 136,50";
+        var session = new InvoiceMappingSession();
+        session.SetMapping(new InvoiceFieldMapping { FieldKey = InvoiceFieldKey.NetAmount, CandidateId = "paragraph:1", ExtractionMode = mode });
+
+        var invoice = InvoiceMappingEngine.ApplyMappings(new InvoiceModel(), DocumentCandidateBuilder.BuildCandidates(document), session);
+
+        Assert.Equal(expected, invoice.NetAmount);
+    }
+
     [Fact]
     public void SavedTemplateAppliesToNewlyReadDocument()
     {

@@ -1,3 +1,4 @@
+using tab2bill.Helpers;
 using tab2bill.Models;
 using tab2bill.Models.MasterData;
 using tab2bill.Services;
@@ -62,6 +63,39 @@ public sealed class MasterDataTests : IDisposable
         Assert.Equal(("Anna Müller", "DE02120300000000202051", "BYLADEM1001"), (exported.AccountHolder, exported.IBAN, exported.BIC));
         Assert.Equal("Danke.\n#SKONTO#TAGE=10#PROZENT=2.00#BASISBETRAG=100.00#", export.PaymentTermsXmlText);
         Assert.Equal("Danke., 2 % Skonto innerhalb 10 Tagen, zahlbar innerhalb 30 Tagen", export.DueText);
+    }
+
+    // Without master data the document's supplier stays, whether the whole block or only the name
+    // is set to come from master data.
+    [Theory]
+    [InlineData(TemplateFieldSourceType.MasterData)]
+    [InlineData(TemplateFieldSourceType.Mapping)]
+    public void ResolveInvoice_WithoutMasterData_KeepsDocumentSupplier(TemplateFieldSourceType supplierSource)
+    {
+        var template = new TemplateDefinitionModel
+        {
+            FieldSettings = { new TemplateFieldSettingModel { FieldKey = "Supplier", SourceType = supplierSource } }
+        };
+        var context = new ResolvedInvoiceContextModel { Template = template, MasterData = null! };
+
+        var invoice = new InvoiceContextToInvoiceResolverService().ResolveInvoice(new InvoiceModel { SupplierName = "Muster GmbH" }, context);
+
+        Assert.Equal("Muster GmbH", invoice.SupplierName);
+    }
+
+    [Fact]
+    public void RentalExemptionPreset_SavesLettingCodeAndExemptCategory()
+    {
+        var preset = TaxExemptionPresets.FindByReason("Steuerfrei nach §4 Nr. 12 UStG (Vermietung/Verpachtung)")!;
+        var service = new MasterDataService();
+        service.Save(new MasterDataModel
+        {
+            Supplier = new SupplierModel { Name = "Vermieter", TaxExemptionReason = preset.Reason, TaxExemptionReasonCode = preset.Code }
+        });
+
+        var supplier = service.Load().Supplier;
+
+        Assert.Equal(("VATEX-EU-135-1", "E"), (supplier.TaxExemptionReasonCode, supplier.TaxCategoryCode));
     }
 
     [Fact]
