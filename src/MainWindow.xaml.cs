@@ -71,8 +71,8 @@ namespace tab2bill
             v = Regex.Replace(v, @"(?<=[\.,])\s+(?=\d)", "");
 
             // A German-format amount with exactly two decimals after a comma, e.g. "1.234,56",
-            // "99,00" or "-12,50". A plain integer without ",dd" does not match, so input such as "100 EUR" is
-            // returned trimmed but otherwise unchanged.
+            // "99,00" or "-12,50". A plain integer without ",dd" does not match, so input such as
+            // "100 EUR" is returned trimmed but otherwise unchanged.
             var match =
                 Regex.Match(v, @"-?\d{1,3}(?:[.\s]?\d{3})*(?:,\d{2})|-?\d+(?:,\d{2})");
 
