@@ -90,7 +90,7 @@ namespace tab2bill.Exports
 
             transaction.Add(BuildHeaderTradeAgreement(invoice));
             transaction.Add(BuildHeaderTradeDelivery(invoice));
-            transaction.Add(BuildHeaderTradeSettlement(invoice, currency, netAmount, vatAmount, totalAmount, prepaidAmount, payableAmount, documentTaxRate, dueDateCii));
+            transaction.Add(BuildHeaderTradeSettlement(invoice, lines, currency, netAmount, vatAmount, totalAmount, prepaidAmount, payableAmount, documentTaxRate, dueDateCii));
 
             rsmRoot.Add(transaction);
 
@@ -445,6 +445,7 @@ namespace tab2bill.Exports
         /// </summary>
         private static XElement BuildHeaderTradeSettlement(
             InvoiceExportModel invoice,
+            List<InvoiceLine> lines,
             string currency,
             decimal netAmount,
             decimal vatAmount,
@@ -469,7 +470,7 @@ namespace tab2bill.Exports
 
             // One tax breakdown per VAT rate of the lines, so every line rate has its breakdown.
             // Lines at one rate, or none, give a single breakdown over the document amounts.
-            var rateGroups = (invoice.Lines ?? new List<InvoiceLine>()).Where(x => x != null)
+            var rateGroups = lines
                 .GroupBy(x => ParseOptionalTaxRate(x.TaxRate) ?? documentTaxRate)
                 .ToList();
             if (rateGroups.Count <= 1)
