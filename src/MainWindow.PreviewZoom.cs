@@ -16,9 +16,7 @@ namespace tab2bill
     {
         private void BtnZoomOut_Click(object sender, RoutedEventArgs e)
         {
-            // Zoom-out uses a literal 0.1 step, while zoom-in uses ZoomStep; the two only stay
-            // symmetric while ZoomStep is 0.1.
-            ChangeZoom(-0.1);
+            ChangeZoom(-ZoomStep);
         }
 
         private void BtnZoomIn_Click(object sender, RoutedEventArgs e)
@@ -81,12 +79,12 @@ namespace tab2bill
             }
 
             e.Handled = true;
-            ChangeZoom(e.Delta > 0 ? ZoomStep : -0.1);
+            ChangeZoom(e.Delta > 0 ? ZoomStep : -ZoomStep);
         }
 
         /// <summary>
         /// Does nothing until a PDF bitmap is loaded. Any manual zoom ends fit-to-width mode, and
-        /// the factor is clamped to MinZoom..3.0.
+        /// the factor is clamped to MinZoom..MaxZoom.
         /// </summary>
         private void ChangeZoom(double delta)
         {
@@ -96,7 +94,7 @@ namespace tab2bill
             }
 
             _fitToWidthEnabled = false;
-            _zoomFactor = Math.Clamp(_zoomFactor + delta, MinZoom, 3.0);
+            _zoomFactor = Math.Clamp(_zoomFactor + delta, MinZoom, MaxZoom);
             ApplyZoom();
         }
 
@@ -125,7 +123,7 @@ namespace tab2bill
             // Leaves 40 px margin and never goes below 120 px. Example: viewport 1000, base width
             // 900 gives 960 / 900, about 1.067, so 107 %.
             var availableWidth = Math.Max(120.0, viewportWidth - 40.0);
-            _zoomFactor = Math.Clamp(availableWidth / _pdfBaseWidth, MinZoom, 3.0);
+            _zoomFactor = Math.Clamp(availableWidth / _pdfBaseWidth, MinZoom, MaxZoom);
             ApplyZoom();
         }
 

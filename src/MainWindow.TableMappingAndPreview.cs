@@ -558,7 +558,7 @@ public partial class MainWindow : Window
                     _currentPdfTextPage = PdfTextReader.ReadDocument(
                         _currentPdfSourcePath!,
                         _pdfBaseWidth,
-                        28.0);
+                        PdfPageGap);
                 }
                 catch
                 {
