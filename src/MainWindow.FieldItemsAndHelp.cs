@@ -178,10 +178,10 @@ namespace tab2bill
             var isMapped       = mapping != null;
             var requirementKind = GetFieldRequirementKind(fieldKey);
             var satisfiedByAlt  = IsFieldSatisfiedByAlternative(exportModel, fieldKey);
-            // A value is flagged as missing-critical only when it is present but was neither
+            // A value counts as coming from the template only when it is present but was neither
             // detected nor mapped, so it came from some other source, such as a default or an
             // alternative field. An empty value never sets this flag.
-            var missingCritical = !detected && !isMapped && !string.IsNullOrWhiteSpace(value);
+            var fromTemplate = !detected && !isMapped && !string.IsNullOrWhiteSpace(value);
 
             // An empty value is replaced by a placeholder before the preview is built, so the
             // preview and the Value column show the placeholder instead of an empty cell.
@@ -213,7 +213,7 @@ namespace tab2bill
                 FullValue               = normalizedValue,
                 PreviewValue            = previewValue,
                 RequirementLabel        = GetRequirementLabel(requirementKind),
-                StatusLabel             = GetStatusLabel(requirementKind, isMapped, detected, satisfiedByAlt, missingCritical),
+                StatusLabel             = GetStatusLabel(requirementKind, isMapped, detected, satisfiedByAlt, fromTemplate),
                 IsDetected              = detected,
                 IsOptional              = requirementKind == FieldRequirementKind.Optional,
                 IsConditional           = requirementKind == FieldRequirementKind.Conditional,
@@ -223,10 +223,10 @@ namespace tab2bill
                 ExtractedValue          = string.IsNullOrWhiteSpace(normalizedExtract) ? "Kein extrahierter Zwischenwert" : normalizedExtract,
                 XmlValue                = normalizedXml,
                 AdjustmentLabel         = adjustmentText,
-                RowBackground     = CreateRowBackground(requirementKind, isMapped, detected, satisfiedByAlt, missingCritical),
-                RowBorderBrush    = CreateRowBorderBrush(requirementKind, isMapped, detected, satisfiedByAlt, missingCritical),
-                StatusBrush       = CreateStatusBrush(requirementKind, isMapped, detected, satisfiedByAlt, missingCritical),
-                StatusBorderBrush = CreateStatusBorderBrush(requirementKind, isMapped, detected, satisfiedByAlt, missingCritical),
+                RowBackground     = CreateRowBackground(requirementKind, isMapped, detected, satisfiedByAlt, fromTemplate),
+                RowBorderBrush    = CreateRowBorderBrush(requirementKind, isMapped, detected, satisfiedByAlt, fromTemplate),
+                StatusBrush       = CreateStatusBrush(requirementKind, isMapped, detected, satisfiedByAlt, fromTemplate),
+                StatusBorderBrush = CreateStatusBorderBrush(requirementKind, isMapped, detected, satisfiedByAlt, fromTemplate),
                 PrepaidReferenceButtonVisibility = fieldKey == InvoiceFieldKey.PrepaidAmount ? Visibility.Visible : Visibility.Collapsed,
                 CountryPickerVisibility = countryPicker ? Visibility.Visible : Visibility.Collapsed
             };
@@ -372,9 +372,8 @@ namespace tab2bill
             // ShowDialog returns bool?. Templates are reloaded only on an explicit true, so
             // cancelling or closing the dialog (false or null) leaves the current list alone.
             var saved = dlg.ShowDialog();
-            // Both arguments are passed as null because this is a direct call and not an event.
             if (saved == true)
-                LoadAvailableTemplates(null, null);
+                LoadAvailableTemplates();
         }
 
         private void BtnAbout_Click(object sender, RoutedEventArgs e)

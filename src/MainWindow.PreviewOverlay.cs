@@ -296,7 +296,6 @@ namespace tab2bill
 
             var height = Math.Clamp(estimatedFontSize, 26.0, 52.0);
 
-            // Hauptkorrektur:
             // nicht linksbündig festsetzen, sondern je nach Feldart ziehen
             var xFactor = GetHorizontalAnchorFactor(text);
             // The factor is a fraction of the free horizontal space. For example, inner width

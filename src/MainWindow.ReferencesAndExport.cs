@@ -347,14 +347,14 @@ public partial class MainWindow
         if (_currentInvoice == null) return;
 
         // The dialog edits a cloned list so Cancel leaves the invoice's references unchanged; only
-        // the save handler in DialogContext can write them back.
+        // the save handler in PrepaidReferenceDialogContext can write them back.
         var workingCopy = (_currentInvoice.PrecedingInvoices ?? new List<PrecedingInvoiceReference>())
             .Select(ClonePrecedingInvoiceReference)
             .ToList();
 
-        // DialogContext holds the window and row panel that the button handlers need; window must
-        // be assigned before ShowDialog so the handlers can close it.
-        var ctx = new DialogContext(this);
+        // PrepaidReferenceDialogContext holds the window and row panel that the button handlers
+        // need; window must be assigned before ShowDialog so the handlers can close it.
+        var ctx = new PrepaidReferenceDialogContext(this);
         var window = new System.Windows.Window
         {
             Title = "Referenzen zu Abschlagszahlungen",
@@ -382,7 +382,7 @@ public partial class MainWindow
         });
         header.Children.Add(new System.Windows.Controls.TextBlock
         {
-            Text = "Erkannte Abschlagszahlung: " + NormalizeAmountForDisplay(_currentInvoice.PrepaidAmount),
+            Text = "Erkannte Abschlagszahlung: " + NormalizeAmount(_currentInvoice.PrepaidAmount),
             Margin = new System.Windows.Thickness(0, 6, 0, 0)
         });
 
@@ -662,7 +662,7 @@ public partial class MainWindow
     /// State of the prepaid-reference dialog: the window, its row panel and the working copy the
     /// rows edit. Only the save handler writes the copy back to the invoice.
     /// </summary>
-    private sealed class DialogContext
+    private sealed class PrepaidReferenceDialogContext
     {
         private readonly MainWindow _owner;
         private List<PrecedingInvoiceReference> _rows = new();
@@ -670,7 +670,7 @@ public partial class MainWindow
         public System.Windows.Window window = null!;
         public StackPanel rowsPanel = null!;
 
-        public DialogContext(MainWindow owner)
+        public PrepaidReferenceDialogContext(MainWindow owner)
         {
             _owner = owner;
         }

@@ -59,7 +59,7 @@ namespace tab2bill
                 Margin = new Thickness(0, 0, 0, 12)
             };
 
-            var btnValidate = new Button
+            var btnAccept = new Button
             {
                 Content = "Übernehmen",
                 Width = 110,
@@ -82,7 +82,7 @@ namespace tab2bill
                 HorizontalAlignment = HorizontalAlignment.Right
             };
 
-            btnPanel.Children.Add(btnValidate);
+            btnPanel.Children.Add(btnAccept);
             btnPanel.Children.Add(btnCancel);
 
             var panel = new StackPanel { Margin = new Thickness(16) };
@@ -107,7 +107,7 @@ namespace tab2bill
 
             // Only the accept button sets DialogResult; IsCancel on the other button closes with
             // false, so cancel leaves the mapping untouched.
-            btnValidate.Click += (_, _) => { dlg.DialogResult = true; };
+            btnAccept.Click += (_, _) => { dlg.DialogResult = true; };
 
             if (dlg.ShowDialog() == true)
             {
@@ -131,17 +131,17 @@ namespace tab2bill
 
         private void LoadWordInvoice(string sourceFilePath)
         {
-            string? tempDir = null;
+            string? tempCopyPath = null;
 
             try
             {
-                // Despite its name this is a file path: a unique prefix keeps copies of same-named
-                // documents apart, and reading the copy leaves the original unopened.
-                tempDir = Path.Combine(
+                // A unique prefix keeps copies of same-named documents apart, and reading the copy
+                // leaves the original unopened.
+                tempCopyPath = Path.Combine(
                     Path.GetTempPath(),
                     Guid.NewGuid().ToString("N") + "_" + Path.GetFileName(sourceFilePath));
 
-                File.Copy(sourceFilePath, tempDir, true);
+                File.Copy(sourceFilePath, tempCopyPath, true);
                 _currentWordSourcePath = sourceFilePath;
 
                 // Clear all PDF state so preview and selection code does not act on a previously
@@ -155,7 +155,7 @@ namespace tab2bill
                 _currentPdfTextPage = null;
                 _lastSelectionBaseRect = null;
 
-                var readResult = WordReader.Read(tempDir);
+                var readResult = WordReader.Read(tempCopyPath);
                 _currentWordReadResult = readResult;
                 
                 _currentCandidates = DocumentCandidateBuilder.BuildCandidates(readResult);
@@ -186,11 +186,11 @@ namespace tab2bill
             {
                 // The temporary copy is removed even when reading fails; a failed delete is
                 // ignored so it cannot hide the original exception.
-                if (!string.IsNullOrWhiteSpace(tempDir))
+                if (!string.IsNullOrWhiteSpace(tempCopyPath))
                 {
-                    if (File.Exists(tempDir))
+                    if (File.Exists(tempCopyPath))
                     {
-                        try { File.Delete(tempDir); } catch { }
+                        try { File.Delete(tempCopyPath); } catch { }
                     }
                 }
             }

@@ -38,7 +38,7 @@ namespace tab2bill
             AppPaths.CleanupOldTempFiles(24);
             // No template id and no name are given, so no particular template is preselected at
             // startup.
-            LoadAvailableTemplates(default(Guid?), null);
+            LoadAvailableTemplates();
             UpdateProcessingModeUi();
             UpdatePreviewModeText();
             UpdateZoomText();

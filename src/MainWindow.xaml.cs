@@ -54,10 +54,10 @@ namespace tab2bill
         }
 
         /// <summary>
-        /// Despite its name, this method is also used for the export values in BuildInvoiceFromUi.
-        /// Null or whitespace input gives an empty string.
+        /// Used for the displayed amounts and for the export values in BuildInvoiceFromUi. Null or
+        /// whitespace input gives an empty string.
         /// </summary>
-        private string NormalizeAmountForDisplay(string value)
+        private string NormalizeAmount(string value)
         {
             if (string.IsNullOrWhiteSpace(value))
                 return string.Empty;
@@ -191,10 +191,10 @@ namespace tab2bill
     _currentInvoice.PerformancePeriodEnd),
                 DueText = _currentInvoice.DueText,
 
-                NetAmount = NormalizeAmountForDisplay(_currentInvoice.NetAmount),
-                VatAmount = NormalizeAmountForDisplay(_currentInvoice.VatAmount),
-                TotalAmount = NormalizeAmountForDisplay(_currentInvoice.TotalAmount),
-                PrepaidAmount = NormalizeAmountForDisplay(_currentInvoice.PrepaidAmount),
+                NetAmount = NormalizeAmount(_currentInvoice.NetAmount),
+                VatAmount = NormalizeAmount(_currentInvoice.VatAmount),
+                TotalAmount = NormalizeAmount(_currentInvoice.TotalAmount),
+                PrepaidAmount = NormalizeAmount(_currentInvoice.PrepaidAmount),
                 Description = _currentInvoice.Description,
 
                 DocumentTaxRate = NormalizeTaxRateForExport(_currentInvoice.DocumentTaxRate),
@@ -533,7 +533,7 @@ namespace tab2bill
             // The house number is appended only when the street does not already contain it as a
             // number of its own. This avoids outputs like "Hauptstr. 5 5", while "1" is still added
             // to a street holding "17".
-            var street2 = !string.IsNullOrWhiteSpace(housenumber) && !Regex.IsMatch(street, $@"(?<!\d){Regex.Escape(housenumber)}(?!\d)")
+            var streetLine = !string.IsNullOrWhiteSpace(housenumber) && !Regex.IsMatch(street, $@"(?<!\d){Regex.Escape(housenumber)}(?!\d)")
                 ? $"{street} {housenumber}".Trim()
                 : street;
 
@@ -555,7 +555,7 @@ namespace tab2bill
                 !string.Equals(registered, name, StringComparison.OrdinalIgnoreCase))
                 lines.Add(registered);
             var result = lines
-                .Concat(new[] { street2, cityLine, country })
+                .Concat(new[] { streetLine, cityLine, country })
                 .Where(x => !string.IsNullOrWhiteSpace(x))
                 .ToList();
 
