@@ -216,10 +216,10 @@ namespace tab2bill
             if (string.IsNullOrWhiteSpace(preferredTemplateName))
                 preferredTemplateName = previouslySelected?.Name;
 
-            var repository = new TemplateDefinitionService();
-            var current = repository.Load();
+            var templateDefinitionService = new TemplateDefinitionService();
+            var repository = templateDefinitionService.Load();
 
-            _availableTemplates = current.Templates
+            _availableTemplates = repository.Templates
                 .Where(x => x.IsActive)
                 .OrderBy(x => x.Name)
                 .ToList();

@@ -52,7 +52,7 @@ public partial class MainWindow
         // and the template setting lookup, so the returned instance must replace the local one.
         profile = profileService.SaveOrUpdate(profile);
 
-        // Facturx-Felder des Rechnungsempfängers persistieren (CustomerRegistrationName,
+        // Factur-X-Felder des Rechnungsempfängers persistieren (CustomerRegistrationName,
         // CustomerVatId, CustomerElectronicAddress etc.)
         profileService.UpdateExtensionFields(
             profileId: profile.Id,
@@ -119,7 +119,7 @@ public partial class MainWindow
             _currentInvoice.CustomerName);
         profile = profileService.SaveOrUpdate(profile);
 
-        // Facturx-Felder des Rechnungsempfängers persistieren
+        // Factur-X-Felder des Rechnungsempfängers persistieren
         profileService.UpdateExtensionFields(
             profileId: profile.Id,
             registrationName: _currentInvoice.CustomerRegistrationName,
@@ -162,16 +162,16 @@ public partial class MainWindow
             ? $"{precedingCount} Abschlags-/Vorrechnungsreferenz{(precedingCount == 1 ? "" : "en")}."
             : "Keine Abschlags-/Vorrechnungsreferenzen.";
 
-        var recipientAddr = _currentInvoice.CustomerStreet?.Trim() ?? "";
+        var recipientStreet = _currentInvoice.CustomerStreet?.Trim() ?? "";
         var recipientHouse = _currentInvoice.CustomerHouseNumber?.Trim() ?? "";
         var recipientPlz = _currentInvoice.CustomerPostalCode?.Trim() ?? "";
         var recipientCity = _currentInvoice.CustomerCity?.Trim() ?? "";
         // The house number is appended only when the street text does not already contain it, so
         // "Hauptstr. 5" with house number "5" is not shown as "Hauptstr. 5 5". Contains is a
         // substring test, so house number "1" inside "Hauptstr. 12" is also treated as present.
-        var fullRecipientStreet = (!string.IsNullOrWhiteSpace(recipientHouse) && !recipientAddr.Contains(recipientHouse))
-            ? (recipientAddr + " " + recipientHouse).Trim()
-            : recipientAddr;
+        var fullRecipientStreet = (!string.IsNullOrWhiteSpace(recipientHouse) && !recipientStreet.Contains(recipientHouse))
+            ? (recipientStreet + " " + recipientHouse).Trim()
+            : recipientStreet;
         string recipientPlzCity;
         // Identical PLZ and city (e.g. both "10115" when the source line was not split) is shown
         // once instead of doubled; this also covers both being empty.
