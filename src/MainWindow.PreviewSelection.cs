@@ -11,9 +11,6 @@ using tab2bill.Services;
 using WpfPoint = System.Windows.Point;
 using WpfRect = System.Windows.Rect;
 using WpfMessageBox = System.Windows.MessageBox;
-using WindowsPoint = System.Windows.Point;
-using WindowsRect = System.Windows.Rect;
-using WindowsMessageBox = System.Windows.MessageBox;
 
 namespace tab2bill;
 
@@ -281,7 +278,7 @@ public partial class MainWindow : Window
 
         if (matchedCandidates.Count == 0)
         {
-            WindowsMessageBox.Show(
+            WpfMessageBox.Show(
                 "Für diesen markierten Bereich konnte noch kein passender Word-Kandidat ermittelt werden.\n\nBitte den Bereich etwas größer oder präziser markieren.",
                 "Keine passende Zuordnung",
                 MessageBoxButton.OK,
@@ -434,7 +431,7 @@ public partial class MainWindow : Window
 
             if (visualCandidate is not null)
             {
-                var intersection = WindowsRect.Intersect(
+                var intersection = WpfRect.Intersect(
                     selectionBaseRect,
                     visualCandidate.BaseRect);
 
@@ -491,7 +488,7 @@ public partial class MainWindow : Window
             var grown = candidateRect;
             grown.Inflate(4.0, 4.0);
 
-            var intersection = WindowsRect.Intersect(selectionBaseRect, grown);
+            var intersection = WpfRect.Intersect(selectionBaseRect, grown);
 
             if (intersection.IsEmpty ||
                 intersection.Width <= 0 ||
@@ -532,11 +529,11 @@ public partial class MainWindow : Window
                     1.0,
                     Math.Min(selectionBaseRect.Height, candidateRect.Height));
 
-            var selectionCenter = new WindowsPoint(
+            var selectionCenter = new WpfPoint(
                 selectionBaseRect.X + (selectionBaseRect.Width / 2.0),
                 selectionBaseRect.Y + (selectionBaseRect.Height / 2.0));
 
-            var candidateCenter = new WindowsPoint(
+            var candidateCenter = new WpfPoint(
                 candidateRect.X + (candidateRect.Width / 2.0),
                 candidateRect.Y + (candidateRect.Height / 2.0));
 
@@ -730,7 +727,7 @@ public partial class MainWindow : Window
 
         foreach (var word in _currentPdfTextPage.Words)
         {
-            var intersection = WindowsRect.Intersect(selectionBaseRect, word.PreviewRect);
+            var intersection = WpfRect.Intersect(selectionBaseRect, word.PreviewRect);
 
             if (intersection.IsEmpty ||
                 intersection.Width <= 0 ||

@@ -4,11 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using tab2bill.Helpers;
-using PdfPigPoint = UglyToad.PdfPig.Core.PdfPoint;
-using PdfPigRectangle = UglyToad.PdfPig.Core.PdfRectangle;
-using PdfPigPage = UglyToad.PdfPig.Content.Page;
-using PdfPigPdfDocument = UglyToad.PdfPig.PdfDocument;
-using Tab2BillRectangle = System.Windows.Rect;
 
 namespace tab2bill
 {

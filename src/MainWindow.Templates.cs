@@ -9,9 +9,6 @@ using tab2bill.Models;
 using tab2bill.Services;
 using tab2bill.Windows;
 using WinControls = System.Windows.Controls;
-using WinMessageBox = System.Windows.MessageBox;
-using WinApplication = System.Windows.Application;
-using Clipboard = System.Windows.Clipboard;
 using MessageBox = System.Windows.MessageBox;
 
 

@@ -14,9 +14,6 @@ using tab2bill.Models;
 using tab2bill.Services;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
-using WpfImage = System.Windows.Controls.Image;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfRectangle = System.Windows.Shapes.Rectangle;
 namespace tab2bill
 {
     public partial class MainWindow : Window

@@ -8,8 +8,6 @@ using tab2bill.Models;
 using tab2bill.Services;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
-using PdfPigRectangle = UglyToad.PdfPig.Core.PdfRectangle;
-using PdfPigPdfDocument = UglyToad.PdfPig.PdfDocument;
 using WpfRect = System.Windows.Rect;
 
 namespace tab2bill

@@ -14,8 +14,7 @@ using UglyToad.PdfPig.Geometry;
 
 using Point = System.Windows.Point;
 using Path = System.IO.Path;
-using NetRect = System.Windows.Rect;
-using WpfCanvas = System.Windows.Controls.Canvas;
+using WpfRect = System.Windows.Rect;
 
 using tab2bill.Models;
 using tab2bill.Services;
@@ -44,13 +43,13 @@ namespace tab2bill
         /// Builds a rectangle with non-negative size whatever direction the drag went. A click
         /// without movement gives a zero-sized rectangle.
         /// </summary>
-        private NetRect NormalizeRect(Point p1, Point p2)
+        private WpfRect NormalizeRect(Point p1, Point p2)
         {
             var x = Math.Min(p1.X, p2.X);
             var y = Math.Min(p1.Y, p2.Y);
             var w = Math.Abs(p2.X - p1.X);
             var h = Math.Abs(p2.Y - p1.Y);
-            return new NetRect(x, y, w, h);
+            return new WpfRect(x, y, w, h);
         }
 
         /// <summary>
@@ -103,18 +102,18 @@ namespace tab2bill
         /// The selection is stored in unzoomed page coordinates, so it stays valid when the zoom
         /// changes. ToBaseRect and ScaleRect are inverses, and _zoomFactor must not be zero.
         /// </summary>
-        private NetRect ToBaseRect(NetRect scaledRect)
+        private WpfRect ToBaseRect(WpfRect scaledRect)
         {
-            return new NetRect(
+            return new WpfRect(
                 scaledRect.X / _zoomFactor,
                 scaledRect.Y / _zoomFactor,
                 scaledRect.Width / _zoomFactor,
                 scaledRect.Height / _zoomFactor);
         }
 
-        private NetRect ScaleRect(NetRect baseRect)
+        private WpfRect ScaleRect(WpfRect baseRect)
         {
-            return new NetRect(
+            return new WpfRect(
                 baseRect.X * _zoomFactor,
                 baseRect.Y * _zoomFactor,
                 baseRect.Width * _zoomFactor,
