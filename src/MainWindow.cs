@@ -32,7 +32,7 @@ namespace tab2bill
             InitializeComponent();
             Loaded += MainWindow_Loaded;
 
-            // Removes temporary files older than 24 before anything else is loaded.
+            // Removes temporary files older than 24 hours before anything else is loaded.
             AppPaths.CleanupOldTempFiles(24);
             // No template id and no name are given, so no particular template is preselected at
             // startup.
