@@ -599,29 +599,29 @@ namespace tab2bill.Windows
             _model.FieldSettings.Clear();
             foreach (var field in _fieldCatalogService.GetFields())
             {
-                var cmbSource = _fieldSourceBoxes.TryGetValue(field.FieldKey, out var foundCmbSource)
-                    ? foundCmbSource.SelectedValue as TemplateFieldSourceType? ?? GetDefaultSource(field)
+                var sourceType = _fieldSourceBoxes.TryGetValue(field.FieldKey, out var sourceBox)
+                    ? sourceBox.SelectedValue as TemplateFieldSourceType? ?? GetDefaultSource(field)
                     : GetDefaultSource(field);
 
-                var cmbRule = _fieldRuleBoxes.TryGetValue(field.FieldKey, out var foundCmbRule)
-                    ? foundCmbRule.SelectedValue as TemplateRuleType? ?? TemplateRuleType.None
+                var ruleType = _fieldRuleBoxes.TryGetValue(field.FieldKey, out var ruleBox)
+                    ? ruleBox.SelectedValue as TemplateRuleType? ?? TemplateRuleType.None
                     : TemplateRuleType.None;
 
-                var fixedValue = _fieldFixedValueBoxes.TryGetValue(field.FieldKey, out var foundTxt)
-                    ? foundTxt.Text.Trim()
+                var fixedValue = _fieldFixedValueBoxes.TryGetValue(field.FieldKey, out var fixedValueBox)
+                    ? fixedValueBox.Text.Trim()
                     : string.Empty;
 
                 // Example: a Mapping-default field left on Mapping, with rule (keine) and an empty
                 // fixed value, produces no entry. The same field switched to Festwert with "EUR"
                 // produces one entry. Fields skipped in the UI (PaymentTerms, BankAccounts,
                 // DueText) have no boxes, resolve to defaults here and so are never stored.
-                if (cmbSource != GetDefaultSource(field) || cmbRule != TemplateRuleType.None || !string.IsNullOrWhiteSpace(fixedValue))
+                if (sourceType != GetDefaultSource(field) || ruleType != TemplateRuleType.None || !string.IsNullOrWhiteSpace(fixedValue))
                 {
                     _model.FieldSettings.Add(new TemplateFieldSettingModel
                     {
                         FieldKey = field.FieldKey,
-                        SourceType = cmbSource,
-                        RuleType = cmbRule,
+                        SourceType = sourceType,
+                        RuleType = ruleType,
                         FixedValue = fixedValue
                     });
                 }
