@@ -527,12 +527,11 @@ namespace tab2bill.Windows
                     // Picking any rule other than (keine) switches the source to Regel, so a rule
                     // is never saved next to a non-rule source by this path. Going back to (keine)
                     // leaves the source as it is.
-                    var capturedCmbSource = cmbSource;
                     cmbRule.SelectionChanged += (s, e) =>
                     {
                         if (cmbRule.SelectedValue is TemplateRuleType rule && rule != TemplateRuleType.None)
                         {
-                            capturedCmbSource.SelectedValue = TemplateFieldSourceType.Rule;
+                            cmbSource.SelectedValue = TemplateFieldSourceType.Rule;
                         }
                     };
 
