@@ -663,16 +663,16 @@ namespace tab2bill.Windows
 
         private static TextBox AddRow(Grid grid, int row, string label)
         {
-            var l = new TextBlock
+            var labelBlock = new TextBlock
             {
                 Text = label,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 10, 8)
             };
 
-            Grid.SetRow(l, row);
-            Grid.SetColumn(l, 0);
-            grid.Children.Add(l);
+            Grid.SetRow(labelBlock, row);
+            Grid.SetColumn(labelBlock, 0);
+            grid.Children.Add(labelBlock);
 
             var txt = new TextBox
             {
@@ -689,16 +689,16 @@ namespace tab2bill.Windows
 
         private static ComboBox AddComboRow(Grid grid, int row, string label)
         {
-            var l = new TextBlock
+            var labelBlock = new TextBlock
             {
                 Text = label,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 10, 8)
             };
 
-            Grid.SetRow(l, row);
-            Grid.SetColumn(l, 0);
-            grid.Children.Add(l);
+            Grid.SetRow(labelBlock, row);
+            Grid.SetColumn(labelBlock, 0);
+            grid.Children.Add(labelBlock);
 
             var combo = new ComboBox
             {
