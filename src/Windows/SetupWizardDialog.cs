@@ -97,14 +97,14 @@ namespace tab2bill.Windows
 
             // ── Inhalt ────────────────────────────────────────────────────────
             var content = new StackPanel { Margin = new Thickness(40, 32, 40, 24) };
-            var appBrush = new System.Windows.Media.SolidColorBrush(Color.FromRgb(0x20, 0x30, 0x3A));
+            var headingBrush = new System.Windows.Media.SolidColorBrush(Color.FromRgb(0x20, 0x30, 0x3A));
 
             content.Children.Add(new TextBlock
             {
                 Text = "Wo sollen Vorlagen und Stammdaten gespeichert werden?",
                 FontSize = 16,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = appBrush,
+                Foreground = headingBrush,
                 Margin = new Thickness(0, 0, 0, 10),
             });
 
@@ -125,7 +125,7 @@ namespace tab2bill.Windows
                 Text = "Speicherordner:",
                 FontSize = 13,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = appBrush,
+                Foreground = headingBrush,
                 Margin = new Thickness(0, 0, 0, 6),
             });
 
