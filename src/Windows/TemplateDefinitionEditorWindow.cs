@@ -527,12 +527,11 @@ namespace tab2bill.Windows
                     // Picking any rule other than (keine) switches the source to Regel, so a rule
                     // is never saved next to a non-rule source by this path. Going back to (keine)
                     // leaves the source as it is.
-                    var capturedCmbSource = cmbSource;
                     cmbRule.SelectionChanged += (s, e) =>
                     {
                         if (cmbRule.SelectedValue is TemplateRuleType rule && rule != TemplateRuleType.None)
                         {
-                            capturedCmbSource.SelectedValue = TemplateFieldSourceType.Rule;
+                            cmbSource.SelectedValue = TemplateFieldSourceType.Rule;
                         }
                     };
 
@@ -599,29 +598,29 @@ namespace tab2bill.Windows
             _model.FieldSettings.Clear();
             foreach (var field in _fieldCatalogService.GetFields())
             {
-                var cmbSource = _fieldSourceBoxes.TryGetValue(field.FieldKey, out var foundCmbSource)
-                    ? foundCmbSource.SelectedValue as TemplateFieldSourceType? ?? GetDefaultSource(field)
+                var sourceType = _fieldSourceBoxes.TryGetValue(field.FieldKey, out var sourceBox)
+                    ? sourceBox.SelectedValue as TemplateFieldSourceType? ?? GetDefaultSource(field)
                     : GetDefaultSource(field);
 
-                var cmbRule = _fieldRuleBoxes.TryGetValue(field.FieldKey, out var foundCmbRule)
-                    ? foundCmbRule.SelectedValue as TemplateRuleType? ?? TemplateRuleType.None
+                var ruleType = _fieldRuleBoxes.TryGetValue(field.FieldKey, out var ruleBox)
+                    ? ruleBox.SelectedValue as TemplateRuleType? ?? TemplateRuleType.None
                     : TemplateRuleType.None;
 
-                var fixedValue = _fieldFixedValueBoxes.TryGetValue(field.FieldKey, out var foundTxt)
-                    ? foundTxt.Text.Trim()
+                var fixedValue = _fieldFixedValueBoxes.TryGetValue(field.FieldKey, out var fixedValueBox)
+                    ? fixedValueBox.Text.Trim()
                     : string.Empty;
 
                 // Example: a Mapping-default field left on Mapping, with rule (keine) and an empty
                 // fixed value, produces no entry. The same field switched to Festwert with "EUR"
                 // produces one entry. Fields skipped in the UI (PaymentTerms, BankAccounts,
                 // DueText) have no boxes, resolve to defaults here and so are never stored.
-                if (cmbSource != GetDefaultSource(field) || cmbRule != TemplateRuleType.None || !string.IsNullOrWhiteSpace(fixedValue))
+                if (sourceType != GetDefaultSource(field) || ruleType != TemplateRuleType.None || !string.IsNullOrWhiteSpace(fixedValue))
                 {
                     _model.FieldSettings.Add(new TemplateFieldSettingModel
                     {
                         FieldKey = field.FieldKey,
-                        SourceType = cmbSource,
-                        RuleType = cmbRule,
+                        SourceType = sourceType,
+                        RuleType = ruleType,
                         FixedValue = fixedValue
                     });
                 }
@@ -664,16 +663,16 @@ namespace tab2bill.Windows
 
         private static TextBox AddRow(Grid grid, int row, string label)
         {
-            var l = new TextBlock
+            var labelBlock = new TextBlock
             {
                 Text = label,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 10, 8)
             };
 
-            Grid.SetRow(l, row);
-            Grid.SetColumn(l, 0);
-            grid.Children.Add(l);
+            Grid.SetRow(labelBlock, row);
+            Grid.SetColumn(labelBlock, 0);
+            grid.Children.Add(labelBlock);
 
             var txt = new TextBox
             {
@@ -690,16 +689,16 @@ namespace tab2bill.Windows
 
         private static ComboBox AddComboRow(Grid grid, int row, string label)
         {
-            var l = new TextBlock
+            var labelBlock = new TextBlock
             {
                 Text = label,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 10, 8)
             };
 
-            Grid.SetRow(l, row);
-            Grid.SetColumn(l, 0);
-            grid.Children.Add(l);
+            Grid.SetRow(labelBlock, row);
+            Grid.SetColumn(labelBlock, 0);
+            grid.Children.Add(labelBlock);
 
             var combo = new ComboBox
             {
