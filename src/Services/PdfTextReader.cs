@@ -83,15 +83,15 @@ namespace tab2bill.Services
                     // Für ein WPF-Overlay brauchen wir oben-links als Ursprung
                     // und Y nach unten. Deshalb wird die Seite an ihrer echten Fläche
                     // von unten her gespiegelt.
-                    double left = (double)bbox.Left * scale;
+                    double left = bbox.Left * scale;
                     // Example: page height 800 at scale 1, a word with Bottom 700 and Height 12
                     // lands at top 88 on that page.
                     double top = stitchedTop +
-                                 (previewPageHeight - (((double)bbox.Bottom + (double)bbox.Height)) * scale);
+                                 (previewPageHeight - (bbox.Bottom + bbox.Height) * scale);
                     // Width and height are held at least 1 so tiny glyph boxes stay visible and
                     // hit-testable.
-                    double width = Math.Max(1.0, (double)bbox.Width * scale);
-                    double height = Math.Max(1.0, (double)bbox.Height * scale);
+                    double width = Math.Max(1.0, bbox.Width * scale);
+                    double height = Math.Max(1.0, bbox.Height * scale);
 
                     // OrderIndex runs across all pages in extraction order, not per page.
                     result.Words.Add(new PdfTextWord
