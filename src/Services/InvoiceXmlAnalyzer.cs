@@ -295,19 +295,19 @@ namespace tab2bill.Services
                 byte[] bytes = File.ReadAllBytes(pdfPath);
                 // The raw bytes are decoded as UTF-8 text. Compressed or binary parts turn into
                 // replacement characters, and only XML stored uncompressed can be found this way.
-                string ascii = System.Text.Encoding.UTF8.GetString(bytes);
+                string rawText = System.Text.Encoding.UTF8.GetString(bytes);
                 // The first match wins in the order UBL, prefixed CII, then unprefixed CII. A
                 // "<Invoice" that shows up earlier in the stream also matches, for example as a
                 // prefix of "<InvoiceLine".
-                int idx = ascii.IndexOf("<Invoice", StringComparison.Ordinal);
-                if (idx < 0) { idx = ascii.IndexOf("<rsm:CrossIndustryInvoice", StringComparison.Ordinal); }
-                if (idx < 0) { idx = ascii.IndexOf("<CrossIndustryInvoice", StringComparison.Ordinal); }
+                int idx = rawText.IndexOf("<Invoice", StringComparison.Ordinal);
+                if (idx < 0) { idx = rawText.IndexOf("<rsm:CrossIndustryInvoice", StringComparison.Ordinal); }
+                if (idx < 0) { idx = rawText.IndexOf("<CrossIndustryInvoice", StringComparison.Ordinal); }
                 if (idx < 0) { return string.Empty; }
 
                 // Abschlusstag suchen (UBL: </Invoice>, CII: </rsm:CrossIndustryInvoice> / </CrossIndustryInvoice>).
-                int endUbl = ascii.IndexOf("</Invoice>", idx, StringComparison.Ordinal);
-                int endCiiRsm = ascii.IndexOf("</rsm:CrossIndustryInvoice>", idx, StringComparison.Ordinal);
-                int endCii = ascii.IndexOf("</CrossIndustryInvoice>", idx, StringComparison.Ordinal);
+                int endUbl = rawText.IndexOf("</Invoice>", idx, StringComparison.Ordinal);
+                int endCiiRsm = rawText.IndexOf("</rsm:CrossIndustryInvoice>", idx, StringComparison.Ordinal);
+                int endCii = rawText.IndexOf("</CrossIndustryInvoice>", idx, StringComparison.Ordinal);
 
                 (int end, int tagLength) = FirstNonNegative(
                     (endUbl, "</Invoice>".Length),
@@ -321,10 +321,10 @@ namespace tab2bill.Services
 
                 // Eine vorausgehende XML-Deklaration (<?xml …?>) wird mit einbezogen, aber nur,
                 // wenn zwischen ihr und dem Wurzel-Element nichts als Leerraum steht.
-                int declStart = ascii.LastIndexOf("<?xml", idx, StringComparison.Ordinal);
-                int declEnd = declStart < 0 ? -1 : ascii.IndexOf("?>", declStart, StringComparison.Ordinal);
-                if (declEnd < 0 || declEnd > idx || !string.IsNullOrWhiteSpace(ascii[(declEnd + 2)..idx])) { declStart = idx; }
-                return ascii.Substring(declStart, stop - declStart);
+                int declStart = rawText.LastIndexOf("<?xml", idx, StringComparison.Ordinal);
+                int declEnd = declStart < 0 ? -1 : rawText.IndexOf("?>", declStart, StringComparison.Ordinal);
+                if (declEnd < 0 || declEnd > idx || !string.IsNullOrWhiteSpace(rawText[(declEnd + 2)..idx])) { declStart = idx; }
+                return rawText.Substring(declStart, stop - declStart);
             }
             catch
             {
