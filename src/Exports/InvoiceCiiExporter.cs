@@ -507,7 +507,7 @@ namespace tab2bill.Exports
         /// </summary>
         private static IEnumerable<XElement> BuildPaymentMeans(InvoiceExportModel invoice)
         {
-            const string typeCode58 = "58";
+            const string sepaCreditTransferTypeCode = "58";
             var accounts = invoice.BankAccounts ?? new List<InvoiceBankAccountExportModel>();
 
             // Without bank accounts, exactly one payment-means element carrying only TypeCode 58
@@ -515,14 +515,14 @@ namespace tab2bill.Exports
             if (accounts.Count == 0)
             {
                 yield return new XElement(Ram + "SpecifiedTradeSettlementPaymentMeans",
-                    new XElement(Ram + "TypeCode", typeCode58));
+                    new XElement(Ram + "TypeCode", sepaCreditTransferTypeCode));
                 yield break;
             }
 
             foreach (var account in accounts)
             {
                 var means = new XElement(Ram + "SpecifiedTradeSettlementPaymentMeans",
-                    new XElement(Ram + "TypeCode", typeCode58));
+                    new XElement(Ram + "TypeCode", sepaCreditTransferTypeCode));
 
                 // The payee account block is written only when an IBAN or a holder exists. A BIC
                 // alone still yields the institution element.
