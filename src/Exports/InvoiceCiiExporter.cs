@@ -172,8 +172,7 @@ namespace tab2bill.Exports
             // however, always comes from the document, so every line carries the same category.
             decimal lineTaxRate = ParseOptionalTaxRate(line.TaxRate) ?? documentTaxRate;
 
-            string? unitPriceRaw = line.UnitPrice;
-            decimal? unitPrice = ParseOptionalAmount(unitPriceRaw);
+            decimal? unitPrice = ParseOptionalAmount(line.UnitPrice);
             // The unit price is derived only when none is given and the quantity is positive. For
             // example, 100.00 / 3 gives 33.3333 (four places, midpoint away from zero). With a
             // quantity of zero or below it stays null, and 0.0000 is written as the price.

@@ -44,9 +44,7 @@ namespace tab2bill.Services
 
                 // Tables are only compared with the current merged table, so one unrelated table
                 // in between breaks the chain.
-                bool canMerge = CanMerge(current, currentHeaderKey, table, headerKey);
-
-                if (canMerge)
+                if (CanMerge(current, currentHeaderKey, table, headerKey))
                 {
                     AppendRows(current, table);
                     current.SourceTableIndexes.AddRange(
