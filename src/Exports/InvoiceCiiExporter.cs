@@ -20,10 +20,10 @@ namespace tab2bill.Exports
     /// </summary>
     public static class InvoiceCiiExporter
     {
-        private static readonly XNamespace Rsm = "urn:un:unece:uncefact:data:standard:CrossIndustryInvoice:100";
-        private static readonly XNamespace Ram = "urn:un:unece:uncefact:data:standard:ReusableAggregateBusinessInformationEntity:100";
-        private static readonly XNamespace Udt = "urn:un:unece:uncefact:data:standard:UnqualifiedDataType:100";
-        private static readonly XNamespace Qdt = "urn:un:unece:uncefact:data:standard:QualifiedDataType:100";
+        private static readonly XNamespace Rsm = XRechnungExportContract.NsRsm;
+        private static readonly XNamespace Ram = XRechnungExportContract.NsRam;
+        private static readonly XNamespace Udt = XRechnungExportContract.NsUdt;
+        private static readonly XNamespace Qdt = XRechnungExportContract.NsQdt;
 
         /// <summary>
         /// Erzeugt eine CII-D16B-XML-Datei mit Leitweg-ID, Positionen inkl. Steuerangaben
@@ -119,7 +119,7 @@ namespace tab2bill.Exports
             // A blank specification identifier falls back to the fixed XRechnung guideline ID.
             string specId = !string.IsNullOrWhiteSpace(invoice.SpecificationIdentifier)
                 ? invoice.SpecificationIdentifier!.Trim()
-                : "urn:cen.eu:en16931:2017#compliant#urn:xeinkauf.de:kosit:xrechnung_3.0";
+                : XRechnungExportContract.SpecificationIdentifier;
 
             return new XElement(Rsm + "ExchangedDocumentContext",
                 new XElement(Ram + "BusinessProcessSpecifiedDocumentContextParameter",
