@@ -50,7 +50,7 @@ namespace tab2bill.Exports
                     "Bitte installieren Sie tab2bill neu — der Installer bringt die benötigte Java-Laufzeit automatisch mit.");
             }
 
-            // 1) Arbeitsverzeichnis im User-Temp
+            // Arbeitsverzeichnis im User-Temp
             string workDir = Path.Combine(AppPaths.GetUserTempRoot(), "pipeline_" + Guid.NewGuid().ToString("N"));
             // A fresh GUID-named directory per call keeps concurrent or repeated exports from
             // overwriting each other's intermediate files.
@@ -63,10 +63,10 @@ namespace tab2bill.Exports
             // so intermediate XML and PDF never persist.
             try
             {
-                // 2) CII-XML schreiben
+                // CII-XML schreiben
                 InvoiceCiiExporter.ExportSimpleXml(invoice, ciiXmlPath);
 
-                // 3) Word → PDF/A-1b (Word-Interop)
+                // Word → PDF/A-1b (Word-Interop)
                 WordInteropConverter.Convert(wordSourcePath, pdfaPath);
 
                 // ──────────────────────────────────────────────────────────
