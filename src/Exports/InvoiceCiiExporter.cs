@@ -20,10 +20,10 @@ namespace tab2bill.Exports
     /// </summary>
     public static class InvoiceCiiExporter
     {
-        private static readonly XNamespace Rsm = "urn:un:unece:uncefact:data:standard:CrossIndustryInvoice:100";
-        private static readonly XNamespace Ram = "urn:un:unece:uncefact:data:standard:ReusableAggregateBusinessInformationEntity:100";
-        private static readonly XNamespace Udt = "urn:un:unece:uncefact:data:standard:UnqualifiedDataType:100";
-        private static readonly XNamespace Qdt = "urn:un:unece:uncefact:data:standard:QualifiedDataType:100";
+        private static readonly XNamespace Rsm = XRechnungExportContract.NsRsm;
+        private static readonly XNamespace Ram = XRechnungExportContract.NsRam;
+        private static readonly XNamespace Udt = XRechnungExportContract.NsUdt;
+        private static readonly XNamespace Qdt = XRechnungExportContract.NsQdt;
 
         /// <summary>
         /// Erzeugt eine CII-D16B-XML-Datei mit Leitweg-ID, Positionen inkl. Steuerangaben
@@ -119,7 +119,7 @@ namespace tab2bill.Exports
             // A blank specification identifier falls back to the fixed XRechnung guideline ID.
             string specId = !string.IsNullOrWhiteSpace(invoice.SpecificationIdentifier)
                 ? invoice.SpecificationIdentifier!.Trim()
-                : "urn:cen.eu:en16931:2017#compliant#urn:xeinkauf.de:kosit:xrechnung_3.0";
+                : XRechnungExportContract.SpecificationIdentifier;
 
             return new XElement(Rsm + "ExchangedDocumentContext",
                 new XElement(Ram + "BusinessProcessSpecifiedDocumentContextParameter",
@@ -172,8 +172,7 @@ namespace tab2bill.Exports
             // however, always comes from the document, so every line carries the same category.
             decimal lineTaxRate = ParseOptionalTaxRate(line.TaxRate) ?? documentTaxRate;
 
-            string? unitPriceRaw = line.UnitPrice;
-            decimal? unitPrice = ParseOptionalAmount(unitPriceRaw);
+            decimal? unitPrice = ParseOptionalAmount(line.UnitPrice);
             // The unit price is derived only when none is given and the quantity is positive. For
             // example, 100.00 / 3 gives 33.3333 (four places, midpoint away from zero). With a
             // quantity of zero or below it stays null, and 0.0000 is written as the price.
@@ -507,7 +506,7 @@ namespace tab2bill.Exports
         /// </summary>
         private static IEnumerable<XElement> BuildPaymentMeans(InvoiceExportModel invoice)
         {
-            const string typeCode58 = "58";
+            const string sepaCreditTransferTypeCode = "58";
             var accounts = invoice.BankAccounts ?? new List<InvoiceBankAccountExportModel>();
 
             // Without bank accounts, exactly one payment-means element carrying only TypeCode 58
@@ -515,14 +514,14 @@ namespace tab2bill.Exports
             if (accounts.Count == 0)
             {
                 yield return new XElement(Ram + "SpecifiedTradeSettlementPaymentMeans",
-                    new XElement(Ram + "TypeCode", typeCode58));
+                    new XElement(Ram + "TypeCode", sepaCreditTransferTypeCode));
                 yield break;
             }
 
             foreach (var account in accounts)
             {
                 var means = new XElement(Ram + "SpecifiedTradeSettlementPaymentMeans",
-                    new XElement(Ram + "TypeCode", typeCode58));
+                    new XElement(Ram + "TypeCode", sepaCreditTransferTypeCode));
 
                 // The payee account block is written only when an IBAN or a holder exists. A BIC
                 // alone still yields the institution element.
