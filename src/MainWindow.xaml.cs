@@ -16,6 +16,7 @@ using Point = System.Windows.Point;
 using Path = System.IO.Path;
 using WpfRect = System.Windows.Rect;
 
+using tab2bill.Exports;
 using tab2bill.Models;
 using tab2bill.Services;
 using tab2bill.Windows;
@@ -198,12 +199,9 @@ namespace tab2bill
 
                 DocumentTaxRate = NormalizeTaxRateForExport(_currentInvoice.DocumentTaxRate),
 
-                SpecificationIdentifier =
-                    "urn:cen.eu:en16931:2017#compliant#urn:xeinkauf.de:kosit:xrechnung_3.0",
-                ProfileName =
-                    "urn:fdc:peppol.eu:2017:poacc:billing:01:1.0",
-                ExportFormatVersion =
-                    "CII D16B (UN/CEFACT CrossIndustryInvoice)",
+                SpecificationIdentifier = XRechnungExportContract.SpecificationIdentifier,
+                ProfileName = XRechnungExportContract.ProfileName,
+                ExportFormatVersion = XRechnungExportContract.ExportFormatVersion,
 
                 CurrencyCode = _currentInvoice.CurrencyCode,
                 InvoiceTypeCode = _currentInvoice.InvoiceTypeCode,
@@ -261,9 +259,9 @@ namespace tab2bill
             // Defaults are applied after resolution so that values the resolver supplies take
             // priority; these only fill in when the resolver left them null. An empty string is
             // not null and is kept as it is.
-            resolvedInvoice.CurrencyCode ??= "EUR";
-            resolvedInvoice.InvoiceTypeCode ??= "380";
-            resolvedInvoice.TaxCategoryCode ??= "S";
+            resolvedInvoice.CurrencyCode ??= XRechnungExportContract.DefaultCurrencyCode;
+            resolvedInvoice.InvoiceTypeCode ??= XRechnungExportContract.DefaultInvoiceTypeCode;
+            resolvedInvoice.TaxCategoryCode ??= XRechnungExportContract.DefaultTaxCategoryCode;
 
             return resolvedInvoice;
         }
